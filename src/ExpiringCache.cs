@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Timers;
+
+/// <summary>
+/// Holds disposables under a key and disposes each one when its timeout passes, checking once a
+/// second.
+/// </summary>
+internal static class ExpiringCache
+{
+    private static readonly object _lock = new object();
+    private static readonly Timer _timer;
+    private static readonly Dictionary<CacheKey, CacheEntry> _safeHandleCache = new Dictionary<CacheKey, CacheEntry>();
+
+    static ExpiringCache()
+    {
+        _timer = new Timer(1000);
+        _timer.Elapsed += OnTimerElapsed;
+    }
+
+    /// <param name="disposable">可被<see cref="ExpiringCache"/>管理周期的对象。</param>
+    /// <param name="timeout">超出指定的时间范围，<see cref="ExpiringCache"/>将调用<see cref="IDisposable"/>的<see cref="IDisposable.Dispose"/>。</param>
+    /// <param name="controller">对象的生命周期的控制器。</param>
+    /// <exception cref="System.ArgumentNullException"></exception>
+    public static void Add(IDisposable disposable, TimeSpan? timeout, CacheKey controller)
+    {
+        if (disposable == null)
+        {
+            throw new ArgumentNullException(nameof(disposable));
+        }
+
+        if (controller == null)
+        {
+            throw new ArgumentNullException(nameof(controller));
+        }
+
+        lock (_lock)
+        {
+            _safeHandleCache[controller] = new CacheEntry(disposable, timeout, controller);
+            // The count is at least one here, so adding always starts the timer.
+            if (_safeHandleCache.Count > 0)
+            {
+                _timer.Enabled = true;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Returns 0 if the key is absent, 1 if the entry was still live and 2 if it had expired.
+    /// </summary>
+    public static int Remove(CacheKey controller)
+    {
+        lock (_lock)
+        {
+            CacheEntry safeHandle;
+            int result = 0;
+            if (_safeHandleCache.TryGetValue(controller, out safeHandle))
+            {
+                result = safeHandle.IsExpired ? 2 : 1;
+                _safeHandleCache.Remove(controller);
+            }
+
+            if (_safeHandleCache.Count == 0)
+            {
+                // The timer stops only once no entries are left.
+                _timer.Enabled = false;
+            }
+
+            return result;
+        }
+    }
+
+    public static void Refresh(CacheKey controller)
+    {
+        if (controller == null)
+        {
+            throw new ArgumentNullException(nameof(controller));
+        }
+
+        lock (_lock)
+        {
+            CacheEntry handle;
+            if (_safeHandleCache.TryGetValue(controller, out handle))
+            {
+                handle.ResetTimeout();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Despite its name this removes nothing. It sets each entry of the owner to a zero timeout, so
+    /// the next tick disposes it.
+    /// </summary>
+    public static void RemoveForOwner(CacheOwner owner)
+    {
+        if (owner == null)
+        {
+            throw new ArgumentNullException(nameof(owner));
+        }
+
+        lock (_lock)
+        {
+            foreach (KeyValuePair<CacheKey, CacheEntry> pair in _safeHandleCache)
+            {
+                if (ReferenceEquals(pair.Value.Key.Owner, owner))
+                {
+                    pair.Value.ResetTimeout();
+                }
+            }
+        }
+    }
+
+    internal static void OnTimerElapsed(object sender, ElapsedEventArgs e)
+    {
+        lock (_lock)
+        {
+            // Disposed entries stay in the map until Remove is called, and the flag keeps them
+            // from being disposed twice.
+            foreach (CacheEntry safeHandle in _safeHandleCache.Values)
+            {
+                if (!safeHandle.IsExpired || safeHandle.ResourceDisposed)
+                {
+                    continue;
+                }
+
+                // The flag is set before Dispose, so a throwing Dispose is not tried again on
+                // later ticks.
+                safeHandle.ResourceDisposed = true;
+                try
+                {
+                    safeHandle.Resource.Dispose();
+                }
+                catch (Exception)
+                {
+                }
+                finally
+                {
+                    safeHandle.Resource = null;
+                }
+            }
+        }
+    }
+}

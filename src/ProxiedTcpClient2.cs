@@ -1,0 +1,24 @@
+using System.Net.Sockets;
+using Velravex.Net.Proxy;
+
+/// <summary>
+/// Keeps the TcpClient as well as its underlying Client socket, which the base class receives.
+/// </summary>
+internal class ProxiedTcpClient2 : ProxiedSocket2, IProxiedTcpClient, IProxiedSocket
+{
+    System.Net.Sockets.TcpClient _tcpClient;
+    public System.Net.Sockets.TcpClient TcpClient { get { return _tcpClient; } private set { _tcpClient = value; } }
+
+    #region Constructor
+
+    /// <summary>
+    /// tcpClient must not be null, because its Client is read before the body runs.
+    /// </summary>
+    public ProxiedTcpClient2(System.Net.Sockets.TcpClient tcpClient)
+        : base(tcpClient.Client)
+    {
+        this.TcpClient = tcpClient;;
+    }
+
+    #endregion
+}

@@ -1,0 +1,13 @@
+using System.Net.Sockets;
+
+/// <summary>
+/// Creates sockets through the interface so callers can supply another factory.
+/// </summary>
+internal sealed class SocketFactory : ISocketFactory
+{
+	public Socket CreateSocket(AddressFamily addressFamily, SocketType socketType, ProtocolType protocolType)
+	{
+		Socket socket = new Socket(addressFamily, socketType, protocolType);
+		return socket;
+	}
+}
