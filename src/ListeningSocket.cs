@@ -20,7 +20,7 @@ internal class ListeningSocket : ISocks5ListeningSocket, IProxiedSocket, IListen
         Socket = socket;
     }
 
-    void IListeningEndPointSetter.SetRemoteEndPoint(EndPoint remoteEndPoint, IPEndPoint serverIpEndPoint)
+    void IListeningEndPointSetter.SetListeningEndPoint(EndPoint remoteEndPoint, IPEndPoint serverIpEndPoint)
     {
         // The endpoint the proxy listens on for the peer, kept apart from the proxy server's own
         // address.

@@ -11,6 +11,16 @@ namespace Velravex.Net.Proxy
     public sealed class HttpConnectClient : ProxyClient<IProxiedSocket, IProxiedTcpClient>
     {
         /// <summary>
+        /// The default HTTP port number.
+        /// </summary>
+        public static readonly int DefaultHttpPort;
+
+        /// <summary>
+        /// The alternative HTTP port number, used by the constructors that take only an address.
+        /// </summary>
+        public static readonly int DefaultHttpAltPort;
+
+        /// <summary>
         /// Gets the authentication method that is used when connecting to the proxy server.
         /// </summary>
         public HttpBasicAuthentication AuthenticationMethod { get; private set; }
@@ -66,7 +76,7 @@ namespace Velravex.Net.Proxy
             AuthenticationMethod = authenticationMethod;
         }
 
-        internal override IProxyRequest<IProxiedSocket> CreateHttpSocketConnect(IPEndPoint destination, IPEndPoint proxyEP, out ICancellableOperation cancellableOperation, AsyncCallback callback, object state)
+        internal override IProxyRequest<IProxiedSocket> BeginConnectCore(IPEndPoint destination, IPEndPoint proxyEP, out ICancellableOperation cancellableOperation, AsyncCallback callback, object state)
         {
             if (destination == null)
                 throw new ArgumentNullException(nameof(destination));

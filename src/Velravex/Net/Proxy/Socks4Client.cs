@@ -574,6 +574,11 @@ namespace Velravex.Net.Proxy
         static TimeSpan? s_defaultAcceptTimeout;
 
         /// <summary>
+        /// The default SOCKS server port number.
+        /// </summary>
+        public static readonly int DefaultSocksPort;
+
+        /// <summary>
         /// Gets or sets timeout of accepting a Socks connection. Setting the value to null will cause
         /// accept timeout to never expire.
         /// 
@@ -592,7 +597,7 @@ namespace Velravex.Net.Proxy
         /// The arguments are checked before any socket is created, so a null argument never leaves
         /// a bound socket behind.
         /// </summary>
-        internal override IProxyRequest<IProxiedSocket> CreateSocketConnect(IPEndPoint destination, IPEndPoint proxyEP, out ICancellableOperation cancellableOperation, AsyncCallback callback, object state)
+        internal override IProxyRequest<IProxiedSocket> BeginConnectCore(IPEndPoint destination, IPEndPoint proxyEP, out ICancellableOperation cancellableOperation, AsyncCallback callback, object state)
         {
             if (destination == null)
                 throw new ArgumentNullException(nameof(destination));

@@ -1,0 +1,9 @@
+using System.Net;
+
+/// <summary>
+/// A SOCKS4 listening socket that receives the bound end point and the proxy's end point.
+/// </summary>
+internal interface IServerEndPointSink
+{
+    void ju(IPEndPoint listeningEndpoint, IPEndPoint serverIPEndPoint);
+}
