@@ -97,8 +97,8 @@ internal class SocketReader : AsyncOperation<BufferedTextWriter> {
     }
   }
   /// <summary>
-  /// Decodes every byte buffered so far and appends the characters to TextBuilder, keeping any
-  /// undecoded tail bytes in Payload.
+  /// Decodes every byte buffered so far and appends the characters to TextBuilder; the decoder is
+  /// not flushed, so it keeps the bytes of a character split across receives for the next pass.
   /// </summary>
   void DecodeReceived() {
     writer.Payload.Seek(ValueTables.GetIntAt(0), (SeekOrigin)ValueTables.GetIntAt(0));
@@ -106,7 +106,7 @@ internal class SocketReader : AsyncOperation<BufferedTextWriter> {
     int bytesUsed;
     int charsUsed;
     bool completed;
-    decoder.Convert(bytes, ValueTables.GetIntAt(0), bytes.Length, charBuffer, ValueTables.GetIntAt(0), charBuffer.Length, ValueTables.GetIntAt(5) != 0, out bytesUsed, out charsUsed, out completed);
+    decoder.Convert(bytes, ValueTables.GetIntAt(0), bytes.Length, charBuffer, ValueTables.GetIntAt(0), charBuffer.Length, ValueTables.GetIntAt(0) != 0, out bytesUsed, out charsUsed, out completed);
     // Payload is emptied and refilled with only the bytes the decoder did not use, so no byte is
     // decoded twice.
     writer.Payload.SetLength(ValueTables.GetIntAt(0));

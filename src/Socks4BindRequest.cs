@@ -25,10 +25,10 @@ internal class Socks4BindRequest<TSocket> : Socks4Request<TSocket> where TSocket
             // Big-endian port, so bytes 0x1F and 0x90 give 8080.
             int port = Res[2] << 8 | Res[3];
             System.Net.IPEndPoint boundEndPoint = new System.Net.IPEndPoint(address, port);
-            // An all-zero address in the reply is replaced with the proxy's own endpoint, since
-            // the client cannot connect to 0.0.0.0.
+            // An all-zero address in the reply is replaced with the proxy's own address, since
+            // the client cannot connect to 0.0.0.0; the port from the reply is kept.
             if (object.Equals((object)boundEndPoint.Address, (object)System.Net.IPAddress.Any)) {
-                boundEndPoint = this.remoteEndPoint;
+                boundEndPoint = new System.Net.IPEndPoint(this.remoteEndPoint.Address, port);
             }
             TSocket listeningSocket = this.proxiedSocket;
             // Stores the bound endpoint and the proxy endpoint on the listening socket before

@@ -36,6 +36,25 @@ namespace Velravex.Net.Proxy.Tests
         }
 
         [Fact]
+        public void AReplyLineKeepsACharacterSplitAcrossReceives()
+        {
+            using (var peer = new ScriptedPeer(s =>
+            {
+                s.Send(new byte[] { 0xC3 });
+                System.Threading.Thread.Sleep(300);
+                s.Send(new byte[] { 0xA9, (byte)'\r', (byte)'\n' });
+            }))
+            using (var client = new TcpClient())
+            {
+                client.Connect(peer.EndPoint);
+                var reader = new SocketReader(client.Client, System.Text.Encoding.UTF8, null, new FlagHolder(), null, null);
+                reader.StartReceive();
+                Assert.Equal("\u00E9", ScriptedPeer.End(reader, AsyncOperation<BufferedTextWriter>.EndResult).Label);
+                peer.Done();
+            }
+        }
+
+        [Fact]
         public void AProxyPortThatRefusesEndsInTheSocketError()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

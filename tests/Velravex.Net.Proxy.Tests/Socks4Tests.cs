@@ -82,13 +82,14 @@ namespace Velravex.Net.Proxy.Tests
             using (var peer = new ScriptedPeer(s =>
             {
                 Request(s, 2, 0, 0, 0, 0, 0, 0);
-                s.Send(new byte[] { 0, 90, 0, 0, 0, 0, 0, 0 });
+                s.Send(new byte[] { 0, 90, 0x13, 0x88, 0, 0, 0, 0 });
                 s.Send(new byte[] { 0, 90, 0x13, 0x89, 127, 0, 0, 8 });
                 ScriptedPeer.PeerSide(s);
             }))
             {
                 ISocks4ListeningSocket listening = ScriptedPeer.End(StartBind(peer.EndPoint), HostConnectOperation<Socks4ListeningSocket>.EndOperation2);
-                Assert.Equal(peer.EndPoint, listening.ListeningEndPoint);
+                // An all-zero address stands for the proxy's own; the bound port is the reply's.
+                Assert.Equal(new IPEndPoint(peer.EndPoint.Address, 5000), listening.ListeningEndPoint);
                 Assert.Equal(peer.EndPoint, listening.ServerIPEndPoint);
 
                 ISocks4AcceptedSocket accepted = ScriptedPeer.End(StartAccept(listening), AsyncOperation<Socks4AcceptedSocket>.EndResult);
