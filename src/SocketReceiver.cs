@@ -117,8 +117,10 @@ internal partial class SocketReceiver : AsyncOperation<System.Collections.Generi
 			}
 			catch (System.Exception exception)
 			{
+				// No receive is pending after an error, so its timeout registration is removed.
 				// Errors are thrown while still on the caller's synchronous path, otherwise handed
 				// to Complete.
+				ExpiringCache.Remove(cacheKey);
 				if (propagateErrors)
 				{
 					throw;

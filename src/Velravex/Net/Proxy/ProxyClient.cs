@@ -342,16 +342,19 @@ namespace Velravex.Net.Proxy
         {
             // Wraps the Begin/End pair in a task; EndConnect runs when the callback fires and
             // passes on any exception to the task.
-            return Task<TProxiedSocket>.Factory.FromAsync((callback, state) =>
+            CancellationTokenRegistration registration = default(CancellationTokenRegistration);
+            Task<TProxiedSocket> task = Task<TProxiedSocket>.Factory.FromAsync((callback, state) =>
             {
                 ICancellableOperation cancellableOperation;
                 var operation = BeginConnect(localIPEndPoint, targetIPEndPoint, out cancellableOperation, callback, state);
                 // Registered after BeginConnect returns, so cancellableOperation is already
-                // assigned; the registration is never disposed, and a token that is already
-                // cancelled runs Cancel at once.
-                cancellationToken.Register(() => cancellableOperation.Cancel());
+                // assigned; a token that is already cancelled runs Cancel at once.
+                registration = cancellationToken.Register(() => cancellableOperation.Cancel());
                 return operation;
             }, EndConnect, null);
+            // Disposed once the task ends, so a long-lived token does not keep the operation alive.
+            task.ContinueWith(finished => registration.Dispose());
+            return task;
         }
 
         /// <summary>
@@ -364,15 +367,19 @@ namespace Velravex.Net.Proxy
         /// <returns></returns>
         public Task<TProxiedSocket> ConnectAsync(Socket socket, IPEndPoint targetIPEndPoint, CancellationToken cancellationToken)
         {
-            return Task<TProxiedSocket>.Factory.FromAsync((callback, state) =>
+            CancellationTokenRegistration registration = default(CancellationTokenRegistration);
+            Task<TProxiedSocket> task = Task<TProxiedSocket>.Factory.FromAsync((callback, state) =>
             {
                 ICancellableOperation cancellableOperation;
                 var operation = BeginConnect(socket, targetIPEndPoint, out cancellableOperation, callback, state);
                 // Same cancellation wiring as the endpoint overload, used here for a socket the
                 // caller supplies.
-                cancellationToken.Register(() => cancellableOperation.Cancel());
+                registration = cancellationToken.Register(() => cancellableOperation.Cancel());
                 return operation;
             }, EndConnect, null);
+            // Disposed once the task ends, so a long-lived token does not keep the operation alive.
+            task.ContinueWith(finished => registration.Dispose());
+            return task;
         }
 
         /// <summary>
@@ -417,15 +424,19 @@ namespace Velravex.Net.Proxy
         /// <returns></returns>
         public Task<TProxiedTcpClient> ConnectTcpClientAsync(IPEndPoint localIPEndPoint, IPEndPoint targetIPEndPoint, CancellationToken cancellationToken)
         {
-            return Task<TProxiedTcpClient>.Factory.FromAsync((callback, state) =>
+            CancellationTokenRegistration registration = default(CancellationTokenRegistration);
+            Task<TProxiedTcpClient> task = Task<TProxiedTcpClient>.Factory.FromAsync((callback, state) =>
             {
                 ICancellableOperation cancellableOperation;
                 var operation = BeginConnectTcpClient(localIPEndPoint, targetIPEndPoint, out cancellableOperation, callback, state);
                 // The registration happens after the operation has started, so a cancellation can
                 // arrive while the connect is still in progress.
-                cancellationToken.Register(() => cancellableOperation.Cancel());
+                registration = cancellationToken.Register(() => cancellableOperation.Cancel());
                 return operation;
             }, EndConnectTcpClient, null);
+            // Disposed once the task ends, so a long-lived token does not keep the operation alive.
+            task.ContinueWith(finished => registration.Dispose());
+            return task;
         }
 
         /// <summary>
@@ -448,15 +459,19 @@ namespace Velravex.Net.Proxy
         /// <returns></returns>
         public Task<TProxiedTcpClient> ConnectTcpClientAsync(TcpClient tcpClient, IPEndPoint targetIPEndPoint, CancellationToken cancellationToken)
         {
-            return Task<TProxiedTcpClient>.Factory.FromAsync((callback, state) =>
+            CancellationTokenRegistration registration = default(CancellationTokenRegistration);
+            Task<TProxiedTcpClient> task = Task<TProxiedTcpClient>.Factory.FromAsync((callback, state) =>
             {
                 ICancellableOperation cancellableOperation;
                 var operation = BeginConnectTcpClient(tcpClient, targetIPEndPoint, out cancellableOperation, callback, state);
                 // Same cancellation wiring; a null tcpClient throws inside the factory delegate
                 // rather than returning a faulted task.
-                cancellationToken.Register(() => cancellableOperation.Cancel());
+                registration = cancellationToken.Register(() => cancellableOperation.Cancel());
                 return operation;
             }, EndConnectTcpClient, null);
+            // Disposed once the task ends, so a long-lived token does not keep the operation alive.
+            task.ContinueWith(finished => registration.Dispose());
+            return task;
         }
 
 
@@ -648,12 +663,20 @@ namespace Velravex.Net.Proxy
 
     /// <summary>
     /// Creates a TCP stream socket in the endpoint's family and binds it before any connect; if
-    /// Bind fails the socket is not closed here.
+    /// Bind fails the socket is closed before the error is passed on.
     /// </summary>
     internal Socket CreateBoundSocket(IPEndPoint ipEndPoint)
         {
             var socket = SocketFactory.CreateSocket(ipEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-	        socket.Bind(ipEndPoint);
+            try
+            {
+                socket.Bind(ipEndPoint);
+            }
+            catch
+            {
+                socket.Close();
+                throw;
+            }
             return socket;
         }
     }

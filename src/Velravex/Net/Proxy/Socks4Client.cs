@@ -66,18 +66,22 @@ namespace Velravex.Net.Proxy
             // The lambda lets FromAsync reach the out ICancellableOperation, which the plain
             // Begin/End delegate pair cannot. The state passed is null because the task carries no
             // user state.
-            return Task<ISocks4ListeningSocket>.Factory.FromAsync(
+            CancellationTokenRegistration registration = default(CancellationTokenRegistration);
+            Task<ISocks4ListeningSocket> task = Task<ISocks4ListeningSocket>.Factory.FromAsync(
                 (callback, state) =>
                 {
                     var result = BeginBind(expectedClientEndPoint, out ICancellableOperation cancellableOperation, callback, state);
                     // Register only after BeginBind returns, because the out handle is assigned
                     // there. The request is already running at that point. If the token is already
                     // cancelled, Register calls Cancel straight away on this thread.
-                    cancellationToken.Register(cancellableOperation.Cancel);
+                    registration = cancellationToken.Register(cancellableOperation.Cancel);
                     return result;
                 },
                 EndBind,
                 null);
+            // Disposed once the task ends, so a long-lived token does not keep the operation alive.
+            task.ContinueWith(finished => registration.Dispose());
+            return task;
         }
 
         /// <summary>
@@ -137,18 +141,22 @@ namespace Velravex.Net.Proxy
         /// </returns>
         public Task<ISocks4ListeningSocket> BindAsync(Socket socket, IPEndPoint expectedClientEndPoint, CancellationToken cancellationToken)
         {
-            return Task<ISocks4ListeningSocket>.Factory.FromAsync(
+            CancellationTokenRegistration registration = default(CancellationTokenRegistration);
+            Task<ISocks4ListeningSocket> task = Task<ISocks4ListeningSocket>.Factory.FromAsync(
                 (callback, state) =>
                 {
                     // Same order as the overload above: start the request first, then hook the
                     // token to the handle it hands back. A token that is already cancelled cancels
                     // the running request at once.
                     var result = BeginBind(socket, expectedClientEndPoint, out ICancellableOperation cancellableOperation, callback, state);
-                    cancellationToken.Register(cancellableOperation.Cancel);
+                    registration = cancellationToken.Register(cancellableOperation.Cancel);
                     return result;
                 },
                 EndBind,
                 null);
+            // Disposed once the task ends, so a long-lived token does not keep the operation alive.
+            task.ContinueWith(finished => registration.Dispose());
+            return task;
         }
 
         /// <summary>
@@ -181,17 +189,21 @@ namespace Velravex.Net.Proxy
         /// </returns>
         public Task<ISocks4AcceptedSocket> AcceptAsync(ISocks4ListeningSocket listeningSocket, CancellationToken cancellationToken)
         {
-            return Task<ISocks4AcceptedSocket>.Factory.FromAsync(
+            CancellationTokenRegistration registration = default(CancellationTokenRegistration);
+            Task<ISocks4AcceptedSocket> task = Task<ISocks4AcceptedSocket>.Factory.FromAsync(
                 (callback, state) =>
                 {
                     // Same pattern for accept. Cancellation can only be wired once BeginAccept has
                     // produced the operation object.
                     var result = BeginAccept(listeningSocket, out ICancellableOperation cancellableOperation, callback, state);
-                    cancellationToken.Register(cancellableOperation.Cancel);
+                    registration = cancellationToken.Register(cancellableOperation.Cancel);
                     return result;
                 },
                 EndAccept,
                 null);
+            // Disposed once the task ends, so a long-lived token does not keep the operation alive.
+            task.ContinueWith(finished => registration.Dispose());
+            return task;
         }
 
         /// <summary>
@@ -214,7 +226,7 @@ namespace Velravex.Net.Proxy
         {
             // A fresh socket is created and bound locally here. The caller does not supply one, so
             // this method is where the socket comes into being.
-            Socket socket = CreateBoundSocket(new IPEndPoint(IPAddress.Any, ValueTables.GetIntAt(0)));
+            Socket socket = CreateBoundSocket(BuildAnyEndPoint(ServerIPEndPoint));
             return BeginBind(socket, callback, state);
         }
 
@@ -275,7 +287,7 @@ namespace Velravex.Net.Proxy
         {
             // Same as the parameterless overload, but the cancellation handle is passed out to the
             // caller.
-            Socket socket = CreateBoundSocket(new IPEndPoint(IPAddress.Any, ValueTables.GetIntAt(0)));
+            Socket socket = CreateBoundSocket(BuildAnyEndPoint(ServerIPEndPoint));
             return BeginBind(socket, out cancellableOperation, callback, state);
         }
 
@@ -352,7 +364,7 @@ namespace Velravex.Net.Proxy
         {
             // A fresh locally bound socket is created, then the explicit expected endpoint is used
             // for the bind request.
-            Socket socket = CreateBoundSocket(new IPEndPoint(IPAddress.Any, ValueTables.GetIntAt(0)));
+            Socket socket = CreateBoundSocket(BuildAnyEndPoint(ServerIPEndPoint));
             return BeginBind(socket, expectedClientEndPoint, out cancellableOperation, callback, state);
         }
 

@@ -198,7 +198,8 @@ namespace Velravex.Net.Proxy
             // Wraps the Begin/End bind pair in a task. The begin delegate also captures the
             // ICancellableOperation so the token can abort the exchange already in progress, which
             // plain FromAsync cannot do.
-            return Task<ISocks5ListeningSocket>.Factory.FromAsync(
+            CancellationTokenRegistration registration = default(CancellationTokenRegistration);
+            Task<ISocks5ListeningSocket> task = Task<ISocks5ListeningSocket>.Factory.FromAsync(
                 (callback, state) =>
                 {
                     ICancellableOperation cancellableOperation;
@@ -207,11 +208,14 @@ namespace Velravex.Net.Proxy
                     // is already assigned when the callback can fire. If the token is already
                     // cancelled, Register runs Cancel at once on this thread, against an operation
                     // that has already started.
-                    cancellationToken.Register(() => cancellableOperation.Cancel());
+                    registration = cancellationToken.Register(() => cancellableOperation.Cancel());
                     return result;
                 },
                 EndBind,
                 null);
+            // Disposed once the task ends, so a long-lived token does not keep the operation alive.
+            task.ContinueWith(finished => registration.Dispose());
+            return task;
         }
 
         /// <summary>
@@ -247,18 +251,22 @@ namespace Velravex.Net.Proxy
         /// <returns>A task whose result is the listening socket.</returns>
         public Task<ISocks5ListeningSocket> BindAsync(Socket socket, EndPoint expectedClientEndPoint, CancellationToken cancellationToken)
         {
-            return Task<ISocks5ListeningSocket>.Factory.FromAsync(
+            CancellationTokenRegistration registration = default(CancellationTokenRegistration);
+            Task<ISocks5ListeningSocket> task = Task<ISocks5ListeningSocket>.Factory.FromAsync(
                 (callback, state) =>
                 {
                     ICancellableOperation cancellableOperation;
                     IAsyncResult result = BeginBind(socket, expectedClientEndPoint, out cancellableOperation, callback, state);
                     // Same order as the other task wrappers: start the operation first, then hook
                     // the token, so the cancel callback never sees an unassigned operation.
-                    cancellationToken.Register(() => cancellableOperation.Cancel());
+                    registration = cancellationToken.Register(() => cancellableOperation.Cancel());
                     return result;
                 },
                 EndBind,
                 null);
+            // Disposed once the task ends, so a long-lived token does not keep the operation alive.
+            task.ContinueWith(finished => registration.Dispose());
+            return task;
         }
 
         /// <summary>
@@ -281,18 +289,22 @@ namespace Velravex.Net.Proxy
         /// <returns>A task whose result is the accepted socket.</returns>
         public Task<ISocks5AcceptedSocket> AcceptAsync(ISocks5ListeningSocket listeningSocket, CancellationToken cancellationToken)
         {
-            return Task<ISocks5AcceptedSocket>.Factory.FromAsync(
+            CancellationTokenRegistration registration = default(CancellationTokenRegistration);
+            Task<ISocks5AcceptedSocket> task = Task<ISocks5AcceptedSocket>.Factory.FromAsync(
                 (callback, state) =>
                 {
                     ICancellableOperation cancellableOperation;
                     IAsyncResult result = BeginAccept(listeningSocket, out cancellableOperation, callback, state);
                     // Cancellation stops the pending accept through the operation object. The
                     // token is wired only after BeginAccept has produced that object.
-                    cancellationToken.Register(() => cancellableOperation.Cancel());
+                    registration = cancellationToken.Register(() => cancellableOperation.Cancel());
                     return result;
                 },
                 EndAccept,
                 null);
+            // Disposed once the task ends, so a long-lived token does not keep the operation alive.
+            task.ContinueWith(finished => registration.Dispose());
+            return task;
         }
 
         /// <summary>
@@ -640,9 +652,9 @@ namespace Velravex.Net.Proxy
         /// this asynchronous listen and accept operation.</returns>
         public IAsyncResult BeginBind(AsyncCallback callback, object state)
         {
-            // Port 0 on IPAddress.Any lets the operating system pick any free local port and
-            // interface.
-            Socket boundSocket = CreateBoundSocket(new IPEndPoint(IPAddress.Any, 0));
+            // Port 0 on the any-address of the proxy's address family lets the operating system
+            // pick any free local port and interface.
+            Socket boundSocket = CreateBoundSocket(BuildAnyEndPoint(ServerIPEndPoint));
 
             return BeginBind(boundSocket, callback, state);
         }
@@ -684,7 +696,7 @@ namespace Velravex.Net.Proxy
         public IAsyncResult BeginBind(out ICancellableOperation cancellableOperation, AsyncCallback callback, object state)
         {
             // Same any-address, any-port socket as the overload without a cancellation handle.
-            Socket boundSocket = CreateBoundSocket(new IPEndPoint(IPAddress.Any, 0));
+            Socket boundSocket = CreateBoundSocket(BuildAnyEndPoint(ServerIPEndPoint));
 
             return BeginBind(boundSocket, out cancellableOperation, callback, state);
         }
@@ -728,7 +740,7 @@ namespace Velravex.Net.Proxy
         public IAsyncResult BeginBind(EndPoint expectedClientEndPoint, out ICancellableOperation cancellableOperation, AsyncCallback callback, object state)
         {
             // The socket is created here, so the operation works on a socket no caller holds.
-            Socket boundSocket = CreateBoundSocket(new IPEndPoint(IPAddress.Any, 0));
+            Socket boundSocket = CreateBoundSocket(BuildAnyEndPoint(ServerIPEndPoint));
 
             return BeginBind(boundSocket, expectedClientEndPoint, out cancellableOperation, callback, state);
         }
