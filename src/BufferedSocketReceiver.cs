@@ -13,6 +13,6 @@ internal sealed class BufferedSocketReceiver : SocketReceiver
 		base.ReadCompletionFlag(out continueReceiving);
 		// Overrides the base decision so no further receive is started.
 		continueReceiving = ValueTables.GetIntAt(0) != 0;
-		ra();
+		Finish();
 	}
 }

@@ -99,7 +99,7 @@ internal abstract partial class HostConnectOperation<T>
     /// <summary>
     /// Returns the proxied socket, or rethrows the error the operation was completed with.
     /// </summary>
-    public static T EndOperation2(IAsyncResult result)
+    public static T GetOperationResult(IAsyncResult result)
     {
         return AsyncOperationBase.EndOperation<HostConnectOperation<T>>(result).Result;
     }

@@ -48,10 +48,10 @@ internal partial class HttpConnectOperation<T>
 
             IAsyncResult result = _socket.BeginConnect(_proxyServerIPEndPoint, CallbackEndConnect, this);
             // A synchronous completion is handled here; Callback returns early for it, so
-            // Proxified runs only once.
+            // OnProxyConnected runs only once.
             if (result.CompletedSynchronously)
             {
-                Proxified(result);
+                OnProxyConnected(result);
             }
         }
         catch (Exception exception)
@@ -72,13 +72,13 @@ internal partial class HttpConnectOperation<T>
             return;
         }
 
-        Proxified(result);
+        OnProxyConnected(result);
     }
 
     /// <summary>
     /// Runs once the TCP link to the proxy is up, then builds and sends the CONNECT request.
     /// </summary>
-    private static void Proxified(IAsyncResult result)
+    private static void OnProxyConnected(IAsyncResult result)
     {
         HttpConnectOperation<T> op = (HttpConnectOperation<T>)result.AsyncState;
 

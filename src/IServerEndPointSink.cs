@@ -5,5 +5,5 @@ using System.Net;
 /// </summary>
 internal interface IServerEndPointSink
 {
-    void ju(IPEndPoint listeningEndpoint, IPEndPoint serverIPEndPoint);
+    void SetListeningEndPoint(IPEndPoint listeningEndpoint, IPEndPoint serverIPEndPoint);
 }

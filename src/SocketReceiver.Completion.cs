@@ -31,7 +31,7 @@ internal partial class SocketReceiver
 	/// Finishes the receive once: with the bytes received, or with an error when the peer closed
 	/// before the minimum arrived or none of the expected sequences arrived.
 	/// </summary>
-	protected void ra()
+	protected void Finish()
 	{
 		if (finished)
 		{

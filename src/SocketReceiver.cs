@@ -157,7 +157,7 @@ internal partial class SocketReceiver : AsyncOperation<System.Collections.Generi
 				// Zero bytes means the peer closed the connection, so receiving stops.
 				if (count == 0)
 				{
-					ra();
+					Finish();
 				}
 				else
 				{
@@ -177,7 +177,7 @@ internal partial class SocketReceiver : AsyncOperation<System.Collections.Generi
 					}
 					else
 					{
-						ra();
+						Finish();
 					}
 				}
 			}

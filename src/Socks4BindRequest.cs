@@ -33,7 +33,7 @@ internal class Socks4BindRequest<TSocket> : Socks4Request<TSocket> where TSocket
             TSocket listeningSocket = this.proxiedSocket;
             // Stores the bound endpoint and the proxy endpoint on the listening socket before
             // completion, so the callback sees them.
-            listeningSocket.ju(boundEndPoint, this.remoteEndPoint);
+            listeningSocket.SetListeningEndPoint(boundEndPoint, this.remoteEndPoint);
             Complete(this.proxiedSocket, this.CompletedSynchronously);
             return;
         }

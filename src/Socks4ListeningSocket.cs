@@ -1,5 +1,6 @@
 /// <summary>
-/// Result of a SOCKS4 bind. Its endpoints stay null until the bind reply fills them in through ju.
+/// Result of a SOCKS4 bind. Its endpoints stay null until the bind reply fills them in through
+/// SetListeningEndPoint.
 /// </summary>
 internal class Socks4ListeningSocket : Velravex.Net.Proxy.Socks4.ISocks4ListeningSocket, Velravex.Net.Proxy.IProxiedSocket, IServerEndPointSink {
     private System.Net.Sockets.Socket socket;
@@ -35,7 +36,7 @@ internal class Socks4ListeningSocket : Velravex.Net.Proxy.Socks4.ISocks4Listenin
     /// <summary>
     /// Explicit implementation, reachable only through IServerEndPointSink.
     /// </summary>
-    void IServerEndPointSink.ju(System.Net.IPEndPoint listeningEndpoint, System.Net.IPEndPoint serverIPEndPoint) {
+    void IServerEndPointSink.SetListeningEndPoint(System.Net.IPEndPoint listeningEndpoint, System.Net.IPEndPoint serverIPEndPoint) {
         this.ListeningEndPoint = listeningEndpoint;
         this.ServerIPEndPoint = serverIPEndPoint;
     }

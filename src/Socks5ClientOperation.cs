@@ -193,7 +193,7 @@ internal abstract class Socks5ClientOperation<T> : TimedProxyOperation<T>
                                                                            operationBase.timeout ?? TimeSpan.MaxValue,
                                                                            operationBase.EndAuthenticateAsync, authenticationMethod);
             // As with connect, a synchronous result is finished here and skipped in the callback.
-            if (result.CompletedSynchronously) operationBase.EndAuthenticateAsync2(result);
+            if (result.CompletedSynchronously) operationBase.EndAuthenticateAsyncInternal(result);
         }
         catch (Exception ex)
         {
@@ -217,14 +217,14 @@ internal abstract class Socks5ClientOperation<T> : TimedProxyOperation<T>
     private void EndAuthenticateAsync(IAsyncResult asyncResult)
     {
         if (asyncResult.CompletedSynchronously) return;
-        EndAuthenticateAsync2(asyncResult);
+        EndAuthenticateAsyncInternal(asyncResult);
     }
 
     /// <summary>
     /// The method object travels as AsyncState so this callback can end the same authentication it
     /// began.
     /// </summary>
-    private void EndAuthenticateAsync2(IAsyncResult asyncResult)
+    private void EndAuthenticateAsyncInternal(IAsyncResult asyncResult)
     {
         AuthenticationMethod authenticationMethod = (AuthenticationMethod) asyncResult.AsyncState; 
         try

@@ -87,7 +87,7 @@ namespace Velravex.Net.Proxy.Tests
                 ScriptedPeer.PeerSide(s);
             }))
             {
-                ISocks4ListeningSocket listening = ScriptedPeer.End(StartBind(peer.EndPoint), HostConnectOperation<Socks4ListeningSocket>.EndOperation2);
+                ISocks4ListeningSocket listening = ScriptedPeer.End(StartBind(peer.EndPoint), HostConnectOperation<Socks4ListeningSocket>.GetOperationResult);
                 // An all-zero address stands for the proxy's own; the bound port is the reply's.
                 Assert.Equal(new IPEndPoint(peer.EndPoint.Address, 5000), listening.ListeningEndPoint);
                 Assert.Equal(peer.EndPoint, listening.ServerIPEndPoint);
@@ -122,7 +122,7 @@ namespace Velravex.Net.Proxy.Tests
                 Exception failure;
                 if (accept)
                 {
-                    var listening = ScriptedPeer.End(StartBind(peer.EndPoint), HostConnectOperation<Socks4ListeningSocket>.EndOperation2);
+                    var listening = ScriptedPeer.End(StartBind(peer.EndPoint), HostConnectOperation<Socks4ListeningSocket>.GetOperationResult);
                     failure = Assert.ThrowsAny<Exception>(() => ScriptedPeer.End(StartAccept(listening), AsyncOperation<Socks4AcceptedSocket>.EndResult));
                 }
                 else

@@ -450,7 +450,7 @@ namespace Velravex.Net.Proxy
         {
             // EndBind accepts only results from BeginBind, whose operation is typed on
             // Socks4ListeningSocket. It waits if the bind is still running.
-            return HostConnectOperation<Socks4ListeningSocket>.EndOperation2(result);
+            return HostConnectOperation<Socks4ListeningSocket>.GetOperationResult(result);
         }
 
         /// <summary>
