@@ -28,9 +28,9 @@ namespace Velravex.Net.Proxy.Tests
             }))
             {
                 Socket socket = ScriptedPeer.BoundSocket();
-                var operation = new HttpConnectOperation<ProxiedSocket2>(new ProxiedSocket2(socket), socket, Target, new HttpBasicAuthentication("user", "pw"), peer.EndPoint, Timeout, Timeout, Timeout, null, null);
+                var operation = new HttpConnectOperation<HttpProxiedSocket>(new HttpProxiedSocket(socket), socket, Target, new HttpBasicAuthentication("user", "pw"), peer.EndPoint, Timeout, Timeout, Timeout, null, null);
                 operation.Start();
-                Assert.IsType<HttpException>(Assert.ThrowsAny<Exception>(() => ScriptedPeer.End(operation, AsyncOperation<ProxiedSocket2>.EndResult)));
+                Assert.IsType<HttpException>(Assert.ThrowsAny<Exception>(() => ScriptedPeer.End(operation, AsyncOperation<HttpProxiedSocket>.EndResult)));
                 peer.Done();
             }
         }
@@ -63,9 +63,9 @@ namespace Velravex.Net.Proxy.Tests
             listener.Stop();
 
             var tcpClient = new TcpClient(new IPEndPoint(IPAddress.Any, 0));
-            var operation = new HttpConnectOperation<ProxiedTcpClient2>(new ProxiedTcpClient2(tcpClient), tcpClient.Client, Target, null, closedPort, Timeout, Timeout, Timeout, null, null);
+            var operation = new HttpConnectOperation<HttpProxiedTcpClient>(new HttpProxiedTcpClient(tcpClient), tcpClient.Client, Target, null, closedPort, Timeout, Timeout, Timeout, null, null);
             operation.Start();
-            var error = Assert.IsType<SocketException>(Assert.ThrowsAny<Exception>(() => ScriptedPeer.End(operation, AsyncOperation<ProxiedTcpClient2>.EndResult)));
+            var error = Assert.IsType<SocketException>(Assert.ThrowsAny<Exception>(() => ScriptedPeer.End(operation, AsyncOperation<HttpProxiedTcpClient>.EndResult)));
             Assert.Equal(SocketError.ConnectionRefused, error.SocketErrorCode);
         }
     }

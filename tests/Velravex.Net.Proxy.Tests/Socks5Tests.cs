@@ -42,10 +42,10 @@ namespace Velravex.Net.Proxy.Tests
             });
         }
 
-        static Socks5ConnectOperation2<ListeningSocket> StartBind(IPEndPoint proxy)
+        static Socks5BindOperation<ListeningSocket> StartBind(IPEndPoint proxy)
         {
             Socket socket = ScriptedPeer.BoundSocket();
-            var operation = new Socks5ConnectOperation2<ListeningSocket>(new ListeningSocket(socket), new IPv4EndPoint(), socket,
+            var operation = new Socks5BindOperation<ListeningSocket>(new ListeningSocket(socket), new IPv4EndPoint(), socket,
                 new AuthenticationMethod[] { new AnonymousAuthentication() }, proxy, Timeout, Timeout, Timeout, null, null);
             operation.Run();
             return operation;

@@ -102,7 +102,7 @@ namespace Velravex.Net.Proxy
 
             // Same shape as the SOCKS4 path: one socket, wrapped for the caller and used raw for
             // the CONNECT exchange. The authentication method goes in as stored, null included.
-            var asyncResult = new HttpConnectOperation<ProxiedSocket2>(new ProxiedSocket2(socket), socket, proxyEP, AuthenticationMethod, ServerIPEndPoint, ConnectTimeout, SendTimeout, ReceiveTimeout, callback, state);
+            var asyncResult = new HttpConnectOperation<HttpProxiedSocket>(new HttpProxiedSocket(socket), socket, proxyEP, AuthenticationMethod, ServerIPEndPoint, ConnectTimeout, SendTimeout, ReceiveTimeout, callback, state);
 
             // The operation object also serves as the cancellation handle.
             cancellableOperation = asyncResult;
@@ -125,8 +125,8 @@ namespace Velravex.Net.Proxy
         {
             RefreshLicense();
 
-            // The ProxiedTcpClient2 wrapper and tcpClient.Client are the same connection.
-            var asyncResult = new HttpConnectOperation<ProxiedTcpClient2>(new ProxiedTcpClient2(tcpClient), tcpClient.Client, proxyEP, AuthenticationMethod, ServerIPEndPoint, ConnectTimeout, SendTimeout, ReceiveTimeout, callback, state);
+            // The HttpProxiedTcpClient wrapper and tcpClient.Client are the same connection.
+            var asyncResult = new HttpConnectOperation<HttpProxiedTcpClient>(new HttpProxiedTcpClient(tcpClient), tcpClient.Client, proxyEP, AuthenticationMethod, ServerIPEndPoint, ConnectTimeout, SendTimeout, ReceiveTimeout, callback, state);
 
             cancellableOperation = asyncResult;
 
@@ -153,8 +153,8 @@ namespace Velravex.Net.Proxy
                     throw new ArgumentException();
             }
 
-            // Must match the ProxiedSocket2 created in BeginConnectSocketCore.
-            return AsyncOperation<ProxiedSocket2>.EndResult(result);
+            // Must match the HttpProxiedSocket created in BeginConnectSocketCore.
+            return AsyncOperation<HttpProxiedSocket>.EndResult(result);
         }
 
         /// <summary>
@@ -177,8 +177,8 @@ namespace Velravex.Net.Proxy
                     throw new ArgumentException();
             }
 
-            // Must match the ProxiedTcpClient2 created in BeginConnectWithTcpClient.
-            return AsyncOperation<ProxiedTcpClient2>.EndResult(result);
+            // Must match the HttpProxiedTcpClient created in BeginConnectWithTcpClient.
+            return AsyncOperation<HttpProxiedTcpClient>.EndResult(result);
         }
 
         /// <summary>

@@ -766,8 +766,8 @@ namespace Velravex.Net.Proxy
         {
             // The bind exchange takes the same connect, send and receive timeouts as a connect.
             // AcceptTimeout applies only to the later accept step.
-            Socks5ConnectOperation2<ListeningSocket> asyncResult =
-                new Socks5ConnectOperation2<ListeningSocket>(
+            Socks5BindOperation<ListeningSocket> asyncResult =
+                new Socks5BindOperation<ListeningSocket>(
                     new ListeningSocket(socket),
                     expectedClientEndPoint,
                     socket,

@@ -14,7 +14,7 @@ using EndPoint = Velravex.Net.Proxy.Socks5.EndPoint;
 /// Sends a SOCKS5 bind request for the given end point and, once the proxy replies with success,
 /// reads the address it bound and hands it to the listening socket.
 /// </summary>
-internal class Socks5ConnectOperation2<TListeningSocket> : Socks5ClientOperation<TListeningSocket> where TListeningSocket : ISocks5ListeningSocket, IListeningEndPointSetter
+internal class Socks5BindOperation<TListeningSocket> : Socks5ClientOperation<TListeningSocket> where TListeningSocket : ISocks5ListeningSocket, IListeningEndPointSetter
 {
 	private readonly EndPoint endPoint;
 
@@ -28,7 +28,7 @@ internal class Socks5ConnectOperation2<TListeningSocket> : Socks5ClientOperation
 	/// <param name="timeout"></param>
 	/// <param name="callback"></param>
 	/// <param name="state"></param>
-	public Socks5ConnectOperation2(TListeningSocket listeningSocket, EndPoint endPoint, Socket socket, AuthenticationMethod[] authenticationMethodsSupported, IPEndPoint proxyEndPoint, TimeSpan receiveTimeout, TimeSpan sendTimeout, TimeSpan timeout, AsyncCallback callback, object state) : base(listeningSocket, socket, authenticationMethodsSupported, proxyEndPoint, receiveTimeout, sendTimeout, timeout, callback, state)
+	public Socks5BindOperation(TListeningSocket listeningSocket, EndPoint endPoint, Socket socket, AuthenticationMethod[] authenticationMethodsSupported, IPEndPoint proxyEndPoint, TimeSpan receiveTimeout, TimeSpan sendTimeout, TimeSpan timeout, AsyncCallback callback, object state) : base(listeningSocket, socket, authenticationMethodsSupported, proxyEndPoint, receiveTimeout, sendTimeout, timeout, callback, state)
 	{
 		this.endPoint = endPoint;
 	}
@@ -113,7 +113,7 @@ internal class Socks5ConnectOperation2<TListeningSocket> : Socks5ClientOperation
 	/// </summary>
 	private static void OnHandshakeCompleted(IAsyncResult asyncResult)
 	{
-		var operation = (Socks5ConnectOperation2<TListeningSocket>) asyncResult.AsyncState;
+		var operation = (Socks5BindOperation<TListeningSocket>) asyncResult.AsyncState;
 		try
 		{
 			TListeningSocket listeningSocket = operation.proxiedSocket;

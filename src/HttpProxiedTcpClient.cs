@@ -4,7 +4,7 @@ using Velravex.Net.Proxy;
 /// <summary>
 /// Keeps the TcpClient as well as its underlying Client socket, which the base class receives.
 /// </summary>
-internal class ProxiedTcpClient2 : ProxiedSocket2, IProxiedTcpClient, IProxiedSocket
+internal class HttpProxiedTcpClient : HttpProxiedSocket, IProxiedTcpClient, IProxiedSocket
 {
     System.Net.Sockets.TcpClient _tcpClient;
     public System.Net.Sockets.TcpClient TcpClient { get { return _tcpClient; } private set { _tcpClient = value; } }
@@ -14,7 +14,7 @@ internal class ProxiedTcpClient2 : ProxiedSocket2, IProxiedTcpClient, IProxiedSo
     /// <summary>
     /// tcpClient must not be null, because its Client is read before the body runs.
     /// </summary>
-    public ProxiedTcpClient2(System.Net.Sockets.TcpClient tcpClient)
+    public HttpProxiedTcpClient(System.Net.Sockets.TcpClient tcpClient)
         : base(tcpClient.Client)
     {
         this.TcpClient = tcpClient;;
