@@ -10,7 +10,7 @@ internal static class ExpiringCache
 {
     private static readonly object _lock = new object();
     private static readonly Timer _timer;
-    private static readonly Dictionary<CacheKey, CacheEntry> _safeHandleCache = new Dictionary<CacheKey, CacheEntry>();
+    private static readonly Dictionary<CacheKey, CacheEntry> _entries = new Dictionary<CacheKey, CacheEntry>();
 
     static ExpiringCache()
     {
@@ -36,9 +36,9 @@ internal static class ExpiringCache
 
         lock (_lock)
         {
-            _safeHandleCache[controller] = new CacheEntry(disposable, timeout, controller);
+            _entries[controller] = new CacheEntry(disposable, timeout, controller);
             // The count is at least one here, so adding always starts the timer.
-            if (_safeHandleCache.Count > 0)
+            if (_entries.Count > 0)
             {
                 _timer.Enabled = true;
             }
@@ -52,15 +52,15 @@ internal static class ExpiringCache
     {
         lock (_lock)
         {
-            CacheEntry safeHandle;
+            CacheEntry entry;
             int result = 0;
-            if (_safeHandleCache.TryGetValue(controller, out safeHandle))
+            if (_entries.TryGetValue(controller, out entry))
             {
-                result = safeHandle.IsExpired ? 2 : 1;
-                _safeHandleCache.Remove(controller);
+                result = entry.IsExpired ? 2 : 1;
+                _entries.Remove(controller);
             }
 
-            if (_safeHandleCache.Count == 0)
+            if (_entries.Count == 0)
             {
                 // The timer stops only once no entries are left.
                 _timer.Enabled = false;
@@ -79,19 +79,19 @@ internal static class ExpiringCache
 
         lock (_lock)
         {
-            CacheEntry handle;
-            if (_safeHandleCache.TryGetValue(controller, out handle))
+            CacheEntry entry;
+            if (_entries.TryGetValue(controller, out entry))
             {
-                handle.ResetTimeout();
+                entry.ResetTimeout();
             }
         }
     }
 
     /// <summary>
-    /// Despite its name this removes nothing. It sets each entry of the owner to a zero timeout, so
-    /// the next tick disposes it.
+    /// Sets each entry of the owner to a zero timeout, so the next tick disposes it; the entries
+    /// stay until Remove.
     /// </summary>
-    public static void RemoveForOwner(CacheOwner owner)
+    public static void ExpireForOwner(CacheOwner owner)
     {
         if (owner == null)
         {
@@ -100,7 +100,7 @@ internal static class ExpiringCache
 
         lock (_lock)
         {
-            foreach (KeyValuePair<CacheKey, CacheEntry> pair in _safeHandleCache)
+            foreach (KeyValuePair<CacheKey, CacheEntry> pair in _entries)
             {
                 if (ReferenceEquals(pair.Value.Key.Owner, owner))
                 {
@@ -116,26 +116,26 @@ internal static class ExpiringCache
         {
             // Disposed entries stay in the map until Remove is called, and the flag keeps them
             // from being disposed twice.
-            foreach (CacheEntry safeHandle in _safeHandleCache.Values)
+            foreach (CacheEntry entry in _entries.Values)
             {
-                if (!safeHandle.IsExpired || safeHandle.ResourceDisposed)
+                if (!entry.IsExpired || entry.ResourceDisposed)
                 {
                     continue;
                 }
 
                 // The flag is set before Dispose, so a throwing Dispose is not tried again on
                 // later ticks.
-                safeHandle.ResourceDisposed = true;
+                entry.ResourceDisposed = true;
                 try
                 {
-                    safeHandle.Resource.Dispose();
+                    entry.Resource.Dispose();
                 }
                 catch (Exception)
                 {
                 }
                 finally
                 {
-                    safeHandle.Resource = null;
+                    entry.Resource = null;
                 }
             }
         }

@@ -9,7 +9,7 @@ internal abstract partial class HostConnectOperation<T>
     protected readonly TimeSpan sendTimeout;
 
     protected readonly CacheKey cancelRegistration;
-    protected readonly string hostName;
+    protected readonly string username;
 
     protected abstract void OnConnectSucceeded();
 
@@ -18,12 +18,12 @@ internal abstract partial class HostConnectOperation<T>
     /// timeouts stay here.
     /// </summary>
     protected HostConnectOperation(T proxiedSocket,
-        Socket socket, string hostName,
+        Socket socket, string username,
         IPEndPoint remoteEndPoint, TimeSpan connectTimeout, TimeSpan sendTimeout, TimeSpan receiveTimeout,
         AsyncCallback callback, object state)
         : base(proxiedSocket, socket, remoteEndPoint, new TimeSpan?(receiveTimeout), callback, state)
     {
-        this.hostName = hostName;
+        this.username = username;
         this.connectTimeout = connectTimeout;
         this.sendTimeout = sendTimeout;
 

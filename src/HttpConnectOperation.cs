@@ -61,7 +61,7 @@ internal partial class HttpConnectOperation<T>
     /// </summary>
     public void Cancel()
     {
-        ExpiringCache.RemoveForOwner(this);
+        ExpiringCache.ExpireForOwner(this);
     }
 
     #endregion

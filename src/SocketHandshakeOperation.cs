@@ -23,7 +23,7 @@ internal abstract class SocketHandshakeOperation<T>
     protected abstract Int32 ReplyLength { get; }
     
     public abstract void Run();
-    protected abstract void OnReply(byte @byte, Byte[] fullResponse);
+    protected abstract void OnReply(byte status, Byte[] fullResponse);
 
     protected SocketHandshakeOperation(T proxiedSocket,
         Socket socket, IPEndPoint remoteEndPoint,
@@ -102,6 +102,6 @@ internal abstract class SocketHandshakeOperation<T>
     /// </summary>
     public void Cancel()
     {
-        ExpiringCache.RemoveForOwner(this);
+        ExpiringCache.ExpireForOwner(this);
     }
 }

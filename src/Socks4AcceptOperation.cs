@@ -33,13 +33,13 @@ internal class Socks4AcceptOperation<T>
         this.ReceiveReply();
     }
 
-    protected override void OnReply(byte firstByte, byte[] fullResponse)
+    protected override void OnReply(byte status, byte[] fullResponse)
     {
         // Any status byte other than the success value throws; values from the base of the known
         // range map to specific exceptions.
-        if (firstByte != ValueTables.GetIntAt(7))
+        if (status != ValueTables.GetIntAt(7))
         {
-            switch (firstByte - ValueTables.GetIntAt(10))
+            switch (status - ValueTables.GetIntAt(10))
             {
                 case 0:
                     throw new RequestRejectedOrFailedException(Strings.ResourceMessage11);
@@ -49,7 +49,7 @@ internal class Socks4AcceptOperation<T>
                     throw new IdentdAuthenticationException(Strings.ResourceMessage10);
                 default:
                     // Unknown status bytes are reported together with the server endpoint.
-                    throw new Socks4Exception(String.Format(Strings.ResourceMessage13, firstByte, remoteEndPoint));
+                    throw new Socks4Exception(String.Format(Strings.ResourceMessage13, status, remoteEndPoint));
             }
         }
 

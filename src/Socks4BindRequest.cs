@@ -9,21 +9,21 @@ internal class Socks4BindRequest<TSocket> : Socks4Request<TSocket> where TSocket
             return (byte)2;
         }
     }
-    public Socks4BindRequest(TSocket connectedListeningSocket, System.Net.IPEndPoint listeningEndpoint, System.Net.Sockets.Socket socket, string username, System.Net.IPEndPoint serverIPEndPoint, System.TimeSpan sendTimeout, System.TimeSpan receiveTimeout, System.TimeSpan connectTimeout, System.AsyncCallback callback, object state) : base(connectedListeningSocket, socket, listeningEndpoint, username, serverIPEndPoint, sendTimeout, receiveTimeout, connectTimeout, callback, state) {
+    public Socks4BindRequest(TSocket connectedListeningSocket, System.Net.IPEndPoint listeningEndpoint, System.Net.Sockets.Socket socket, string username, System.Net.IPEndPoint serverIPEndPoint, System.TimeSpan connectTimeout, System.TimeSpan sendTimeout, System.TimeSpan receiveTimeout, System.AsyncCallback callback, object state) : base(connectedListeningSocket, socket, listeningEndpoint, username, serverIPEndPoint, connectTimeout, sendTimeout, receiveTimeout, callback, state) {
         this.listeningEndPoint = listeningEndpoint;
     }
     /// <summary>
-    /// Reply layout is version, code, 2-byte big-endian port, then 4-byte IPv4 address. Res must
-    /// hold at least 8 bytes.
+    /// Reply layout is version, code, 2-byte big-endian port, then 4-byte IPv4 address.
+    /// fullResponse must hold at least 8 bytes.
     /// </summary>
-    protected override void OnReply(byte VN, byte[] Res) {
-        if (VN == 90) {
-            System.Collections.Generic.List<byte> reply = new System.Collections.Generic.List<byte>((System.Collections.Generic.IEnumerable<byte>)Res);
+    protected override void OnReply(byte status, byte[] fullResponse) {
+        if (status == 90) {
+            System.Collections.Generic.List<byte> reply = new System.Collections.Generic.List<byte>((System.Collections.Generic.IEnumerable<byte>)fullResponse);
             System.Collections.Generic.List<byte> addressBytes = new System.Collections.Generic.List<byte>();
             addressBytes.AddRange(reply.GetRange(4, 4));
             System.Net.IPAddress address = new System.Net.IPAddress(addressBytes.ToArray());
             // Big-endian port, so bytes 0x1F and 0x90 give 8080.
-            int port = Res[2] << 8 | Res[3];
+            int port = fullResponse[2] << 8 | fullResponse[3];
             System.Net.IPEndPoint boundEndPoint = new System.Net.IPEndPoint(address, port);
             // An all-zero address in the reply is replaced with the proxy's own address, since
             // the client cannot connect to 0.0.0.0; the port from the reply is kept.
@@ -37,7 +37,7 @@ internal class Socks4BindRequest<TSocket> : Socks4Request<TSocket> where TSocket
             Complete(this.proxiedSocket, this.CompletedSynchronously);
             return;
         }
-        switch (VN) {
+        switch (status) {
         case 91:
             throw new Velravex.Net.Proxy.Exceptions.Socks4.RequestRejectedOrFailedException(Velravex.Net.Proxy.Resources.Strings.ResourceMessage11);
         case 92:
@@ -45,7 +45,7 @@ internal class Socks4BindRequest<TSocket> : Socks4Request<TSocket> where TSocket
         case 93:
             throw new Velravex.Net.Proxy.Exceptions.Socks4.IdentdAuthenticationException(Velravex.Net.Proxy.Resources.Strings.ResourceMessage10);
         default:
-            throw new Velravex.Net.Proxy.Exceptions.Socks4.Socks4Exception(string.Format(Velravex.Net.Proxy.Resources.Strings.ResourceMessage13, (object)VN, (object)this.remoteEndPoint));
+            throw new Velravex.Net.Proxy.Exceptions.Socks4.Socks4Exception(string.Format(Velravex.Net.Proxy.Resources.Strings.ResourceMessage13, (object)status, (object)this.remoteEndPoint));
         }
     }
 }

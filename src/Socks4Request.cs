@@ -13,7 +13,7 @@ internal class Socks4Request<TSocket> : HostConnectOperation<TSocket>, IProxyReq
             return (byte)1;
         }
     }
-    public Socks4Request(TSocket destinationSocket, System.Net.Sockets.Socket socket, System.Net.IPEndPoint destinationIPEndPoint, string username, System.Net.IPEndPoint serverIPEndPoint, System.TimeSpan sendTimeout, System.TimeSpan receiveTimeout, System.TimeSpan connectTimeout, System.AsyncCallback callback, object state) : base(destinationSocket, socket, username, serverIPEndPoint, sendTimeout, receiveTimeout, connectTimeout, callback, state) {
+    public Socks4Request(TSocket destinationSocket, System.Net.Sockets.Socket socket, System.Net.IPEndPoint destinationIPEndPoint, string username, System.Net.IPEndPoint serverIPEndPoint, System.TimeSpan connectTimeout, System.TimeSpan sendTimeout, System.TimeSpan receiveTimeout, System.AsyncCallback callback, object state) : base(destinationSocket, socket, username, serverIPEndPoint, connectTimeout, sendTimeout, receiveTimeout, callback, state) {
         // A null endpoint and a non-IPv4 endpoint both throw, because the request has room for
         // exactly four address bytes.
         if (destinationIPEndPoint == null) {
@@ -34,9 +34,9 @@ internal class Socks4Request<TSocket> : HostConnectOperation<TSocket>, IProxyReq
                     writer.Write(Command);
                     writer.Write(AddressEncoder.ToPortBytes(destinationEndPoint.Port));
                     writer.Write(AddressEncoder.ToAddressBytes(destinationEndPoint.Address));
-                    // The user id comes from hostName. Null becomes empty, so the field then sends
+                    // The user id comes from username. Null becomes empty, so the field then sends
                     // only the NUL terminator.
-                    string userId = hostName;
+                    string userId = username;
                     if (userId == null) {
                         userId = string.Empty;
                     }
@@ -57,12 +57,12 @@ internal class Socks4Request<TSocket> : HostConnectOperation<TSocket>, IProxyReq
     /// 90 means granted. 91 to 93 are the defined rejection codes, and any other value is reported
     /// with its number and the destination.
     /// </summary>
-    protected override void OnReply(byte VN, byte[] Res) {
-        if (VN == 90) {
+    protected override void OnReply(byte status, byte[] fullResponse) {
+        if (status == 90) {
             Complete(this.proxiedSocket, this.CompletedSynchronously);
             return;
         }
-        switch (VN) {
+        switch (status) {
         case 91:
             throw new Velravex.Net.Proxy.Exceptions.Socks4.RequestRejectedOrFailedException(Velravex.Net.Proxy.Resources.Strings.ResourceMessage11);
         case 92:
@@ -70,7 +70,7 @@ internal class Socks4Request<TSocket> : HostConnectOperation<TSocket>, IProxyReq
         case 93:
             throw new Velravex.Net.Proxy.Exceptions.Socks4.IdentdAuthenticationException(Velravex.Net.Proxy.Resources.Strings.ResourceMessage10);
         default:
-            throw new Velravex.Net.Proxy.Exceptions.Socks4.Socks4Exception(string.Format(Velravex.Net.Proxy.Resources.Strings.ResourceMessage13, (object)VN, (object)destinationEndPoint));
+            throw new Velravex.Net.Proxy.Exceptions.Socks4.Socks4Exception(string.Format(Velravex.Net.Proxy.Resources.Strings.ResourceMessage13, (object)status, (object)destinationEndPoint));
         }
     }
 }
