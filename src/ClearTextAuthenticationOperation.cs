@@ -70,7 +70,7 @@ internal class ClearTextAuthenticationOperation : AsyncOperationBase {
             // Byte 0 is the sub-negotiation version. Only the status byte in position 1 is
             // checked.
             if (reply[1] != 0) {
-                throw new Velravex.Net.Proxy.Exceptions.CommunicationException(Velravex.Net.Proxy.Resources.Strings.ResourceMessage19);
+                throw new Velravex.Net.Proxy.Exceptions.CommunicationException(Velravex.Net.Proxy.Resources.Strings.CredentialsRefusedMessage);
             }
             operation.Complete(operation.CompletedSynchronously);
         } catch (System.Exception ex) {

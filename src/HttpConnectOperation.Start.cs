@@ -192,7 +192,7 @@ internal partial class HttpConnectOperation<T>
             if (!statusMatch.Success)
             {
                 // A first line that does not match the status pattern is reported with its text.
-                throw new HttpException(String.Format(Strings.ResourceMessage03, status));
+                throw new HttpException(String.Format(Strings.InvalidStatusLineMessage, status));
             }
 
             var code = statusMatch.Groups[ResourceStringLoader.GetString(34816)].Value;
@@ -202,14 +202,14 @@ internal partial class HttpConnectOperation<T>
             // lines.
             if (statusCode < ValueTables.GetIntAt(15) || statusCode >= ValueTables.GetIntAt(16))
             {
-                throw new ConnectionRefusedException(String.Format(Strings.ResourceMessage05, op._ipEndPoint, statusCode), lines);
+                throw new ConnectionRefusedException(String.Format(Strings.ConnectionRefusedMessage, op._ipEndPoint, statusCode), lines);
             }
 
             op.Complete(op._proxiedSocket, result.CompletedSynchronously);
         }
         catch (SocketOperationException)
         {
-            op.Complete(result.CompletedSynchronously, new HttpException(Strings.ResourceMessage04));
+            op.Complete(result.CompletedSynchronously, new HttpException(Strings.IncompleteReplyMessage));
         }
         catch (ObjectDisposedException objectDisposedException)
         {

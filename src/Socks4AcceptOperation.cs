@@ -42,14 +42,14 @@ internal class Socks4AcceptOperation<T>
             switch (status - ValueTables.GetIntAt(10))
             {
                 case 0:
-                    throw new RequestRejectedOrFailedException(Strings.ResourceMessage11);
+                    throw new RequestRejectedOrFailedException(Strings.RequestRejectedOrFailedMessage);
                 case 1:
-                    throw new IdentdConnectionException(Strings.ResourceMessage09);
+                    throw new IdentdConnectionException(Strings.IdentdConnectionMessage);
                 case 2:
-                    throw new IdentdAuthenticationException(Strings.ResourceMessage10);
+                    throw new IdentdAuthenticationException(Strings.IdentdAuthenticationMessage);
                 default:
                     // Unknown status bytes are reported together with the server endpoint.
-                    throw new Socks4Exception(String.Format(Strings.ResourceMessage13, status, remoteEndPoint));
+                    throw new Socks4Exception(String.Format(Strings.UnknownReplyCodeMessage, status, remoteEndPoint));
             }
         }
 

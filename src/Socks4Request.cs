@@ -64,13 +64,13 @@ internal class Socks4Request<TSocket> : HostConnectOperation<TSocket>, IProxyReq
         }
         switch (status) {
         case 91:
-            throw new Velravex.Net.Proxy.Exceptions.Socks4.RequestRejectedOrFailedException(Velravex.Net.Proxy.Resources.Strings.ResourceMessage11);
+            throw new Velravex.Net.Proxy.Exceptions.Socks4.RequestRejectedOrFailedException(Velravex.Net.Proxy.Resources.Strings.RequestRejectedOrFailedMessage);
         case 92:
-            throw new Velravex.Net.Proxy.Exceptions.Socks4.IdentdConnectionException(Velravex.Net.Proxy.Resources.Strings.ResourceMessage09);
+            throw new Velravex.Net.Proxy.Exceptions.Socks4.IdentdConnectionException(Velravex.Net.Proxy.Resources.Strings.IdentdConnectionMessage);
         case 93:
-            throw new Velravex.Net.Proxy.Exceptions.Socks4.IdentdAuthenticationException(Velravex.Net.Proxy.Resources.Strings.ResourceMessage10);
+            throw new Velravex.Net.Proxy.Exceptions.Socks4.IdentdAuthenticationException(Velravex.Net.Proxy.Resources.Strings.IdentdAuthenticationMessage);
         default:
-            throw new Velravex.Net.Proxy.Exceptions.Socks4.Socks4Exception(string.Format(Velravex.Net.Proxy.Resources.Strings.ResourceMessage13, (object)status, (object)destinationEndPoint));
+            throw new Velravex.Net.Proxy.Exceptions.Socks4.Socks4Exception(string.Format(Velravex.Net.Proxy.Resources.Strings.UnknownReplyCodeMessage, (object)status, (object)destinationEndPoint));
         }
     }
 }

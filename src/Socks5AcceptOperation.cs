@@ -46,7 +46,7 @@ internal class Socks5AcceptOperation<T> : TimedProxyOperation<T> where T : ISock
             // endpoint.
             default:
                 // any other error
-                throw new Socks5Exception(String.Format(Strings.ResourceMessage14, socks5ResponseStatus, _originatingSocketParameters.ListeningEndPoint));
+                throw new Socks5Exception(String.Format(Strings.AcceptErrorMessage, socks5ResponseStatus, _originatingSocketParameters.ListeningEndPoint));
         }
     }
 

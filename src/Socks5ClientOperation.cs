@@ -166,7 +166,7 @@ internal abstract class Socks5ClientOperation<T> : TimedProxyOperation<T>
             if (iana == 0xFF)
             {
                 // no acceptable methods
-                throw new CommunicationException(Strings.ResourceMessage21);
+                throw new CommunicationException(Strings.NoAcceptableMethodsMessage);
             }
 
             // try to determine authentication method to use for authentication
@@ -183,7 +183,7 @@ internal abstract class Socks5ClientOperation<T> : TimedProxyOperation<T>
             // The proxy picked a method that was never offered, which breaks the protocol, so this
             // fails the same way as a refusal.
             if (authenticationMethod == null)
-                throw new CommunicationException(Strings.ResourceMessage21);
+                throw new CommunicationException(Strings.NoAcceptableMethodsMessage);
 
             #endregion
 

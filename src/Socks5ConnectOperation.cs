@@ -77,19 +77,19 @@ internal class Socks5ConnectOperation<T> : Socks5ClientOperation<T>, IProxyReque
                 throw new GeneralFailureException(String.Format(Strings.GeneralFailureMessage, remoteEndPoint));
             case 2:
                 // SOCKS not allowed
-                throw new NotAllowedByRulesetException(String.Format(Strings.ResourceMessage16, remoteEndPoint, _destinationEndPoint));
+                throw new NotAllowedByRulesetException(String.Format(Strings.ConnectNotAllowedByRulesetMessage, remoteEndPoint, _destinationEndPoint));
             case 3:
                 // SOCKS destination net unreacheable
-                throw new NetworkUnreacheableException(String.Format(Strings.ResourceMessage20, _destinationEndPoint));
+                throw new NetworkUnreacheableException(String.Format(Strings.ConnectNetworkUnreachableMessage, _destinationEndPoint));
             case 4:
                 // SOCKS destination host unreacheable
-                throw new HostUnreacheableException(String.Format(Strings.ResourceMessage18, remoteEndPoint, _destinationEndPoint));
+                throw new HostUnreacheableException(String.Format(Strings.ConnectHostUnreachableMessage, remoteEndPoint, _destinationEndPoint));
             case 5:
                 // SOCKS connection refused
-                throw new ConnectionRefusedByDestinationHostException(String.Format(Strings.ResourceMessage17, remoteEndPoint, _destinationEndPoint));
+                throw new ConnectionRefusedByDestinationHostException(String.Format(Strings.ConnectionRefusedByDestinationHostMessage, remoteEndPoint, _destinationEndPoint));
             case 6:
                 // SOCKS TTL expired
-                throw new TtlExpiredException(String.Format(Strings.ResourceMessage26, _destinationEndPoint));
+                throw new TtlExpiredException(String.Format(Strings.ConnectTtlExpiredMessage, _destinationEndPoint));
             case 7:
                 // SOCKS command not supported
                 throw new CommandNotSupportedException(Strings.CommandNotSupportedMessage);
@@ -100,7 +100,7 @@ internal class Socks5ConnectOperation<T> : Socks5ClientOperation<T>, IProxyReque
             // message.
             default:
                 // any unknown error
-                throw new Socks5Exception(String.Format(Strings.ResourceMessage27, socks5ResponseStatus, _destinationEndPoint));
+                throw new Socks5Exception(String.Format(Strings.ConnectUnknownErrorMessage, socks5ResponseStatus, _destinationEndPoint));
         }
     }
 

@@ -11,7 +11,7 @@ namespace Velravex.Net.Proxy.Exceptions
         /// <summary>
         /// Always uses a fixed resource message; the cause is carried only by the inner exception.
         /// </summary>
-        public ConnectTimeoutException(Exception innerException) : base(Strings.ResourceMessage01, innerException)
+        public ConnectTimeoutException(Exception innerException) : base(Strings.ConnectTimeoutMessage, innerException)
         {
         }
     }

@@ -8,7 +8,7 @@ namespace Velravex.Net.Proxy.Exceptions
         /// <summary>
         /// The message is fixed, so the details of the failure are found in the inner exception.
         /// </summary>
-        public HandshakeException(Exception innerException) : base(Strings.ResourceMessage02, innerException)
+        public HandshakeException(Exception innerException) : base(Strings.HandshakeFailedMessage, innerException)
         {
         }
     }

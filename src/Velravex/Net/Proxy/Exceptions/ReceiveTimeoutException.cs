@@ -14,7 +14,7 @@ namespace Velravex.Net.Proxy.Exceptions
         /// The message is fixed; the cause stays available as the inner exception.
         /// </summary>
         internal ReceiveTimeoutException(System.Exception inner)
-            : base(Strings.ResourceMessage07, inner)
+            : base(Strings.ReceiveTimeoutMessage, inner)
         {
         }
     }

@@ -14,7 +14,7 @@ namespace Velravex.Net.Proxy.Exceptions
         /// The message is fixed; the cause stays available as the inner exception.
         /// </summary>
         internal SendTimeoutException(System.Exception inner)
-            : base(Strings.ResourceMessage08, inner)
+            : base(Strings.SendTimeoutMessage, inner)
         {
         }
     }

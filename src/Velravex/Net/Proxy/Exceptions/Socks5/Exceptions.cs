@@ -291,29 +291,29 @@ namespace Velravex.Net.Proxy.Resources
 			set { resourceCulture = value; }
 		}
 
-		internal static string ResourceMessage01
+		internal static string ConnectTimeoutMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage01", resourceCulture); }
+			get { return ResourceManager.GetString("ConnectTimeout", resourceCulture); }
 		}
 
-		internal static string ResourceMessage02
+		internal static string HandshakeFailedMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage02", resourceCulture); }
+			get { return ResourceManager.GetString("HandshakeFailed", resourceCulture); }
 		}
 
-		internal static string ResourceMessage03
+		internal static string InvalidStatusLineMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage03", resourceCulture); }
+			get { return ResourceManager.GetString("InvalidStatusLine", resourceCulture); }
 		}
 
-		internal static string ResourceMessage04
+		internal static string IncompleteReplyMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage04", resourceCulture); }
+			get { return ResourceManager.GetString("IncompleteReply", resourceCulture); }
 		}
 
-		internal static string ResourceMessage05
+		internal static string ConnectionRefusedMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage05", resourceCulture); }
+			get { return ResourceManager.GetString("ConnectionRefused", resourceCulture); }
 		}
 
 		internal static string ResourceMessage06
@@ -321,29 +321,29 @@ namespace Velravex.Net.Proxy.Resources
 			get { return ResourceManager.GetString("ResourceMessage06", resourceCulture); }
 		}
 
-		internal static string ResourceMessage07
+		internal static string ReceiveTimeoutMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage07", resourceCulture); }
+			get { return ResourceManager.GetString("ReceiveTimeout", resourceCulture); }
 		}
 
-		internal static string ResourceMessage08
+		internal static string SendTimeoutMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage08", resourceCulture); }
+			get { return ResourceManager.GetString("SendTimeout", resourceCulture); }
 		}
 
-		internal static string ResourceMessage09
+		internal static string IdentdConnectionMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage09", resourceCulture); }
+			get { return ResourceManager.GetString("IdentdConnection", resourceCulture); }
 		}
 
-		internal static string ResourceMessage10
+		internal static string IdentdAuthenticationMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage10", resourceCulture); }
+			get { return ResourceManager.GetString("IdentdAuthentication", resourceCulture); }
 		}
 
-		internal static string ResourceMessage11
+		internal static string RequestRejectedOrFailedMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage11", resourceCulture); }
+			get { return ResourceManager.GetString("RequestRejectedOrFailed", resourceCulture); }
 		}
 
 		internal static string ResourceMessage12
@@ -351,14 +351,14 @@ namespace Velravex.Net.Proxy.Resources
 			get { return ResourceManager.GetString("ResourceMessage12", resourceCulture); }
 		}
 
-		internal static string ResourceMessage13
+		internal static string UnknownReplyCodeMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage13", resourceCulture); }
+			get { return ResourceManager.GetString("UnknownReplyCode", resourceCulture); }
 		}
 
-		internal static string ResourceMessage14
+		internal static string AcceptErrorMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage14", resourceCulture); }
+			get { return ResourceManager.GetString("AcceptError", resourceCulture); }
 		}
 
 		internal static string AddressTypeNotSupportedMessage
@@ -401,14 +401,14 @@ namespace Velravex.Net.Proxy.Resources
 			get { return ResourceManager.GetString("CommandNotSupported", resourceCulture); }
 		}
 
-		internal static string ResourceMessage16
+		internal static string ConnectNotAllowedByRulesetMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage16", resourceCulture); }
+			get { return ResourceManager.GetString("ConnectNotAllowedByRuleset", resourceCulture); }
 		}
 
-		internal static string ResourceMessage17
+		internal static string ConnectionRefusedByDestinationHostMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage17", resourceCulture); }
+			get { return ResourceManager.GetString("ConnectionRefusedByDestinationHost", resourceCulture); }
 		}
 
 		internal static string GeneralFailureMessage
@@ -416,24 +416,24 @@ namespace Velravex.Net.Proxy.Resources
 			get { return ResourceManager.GetString("GeneralSocksServerFailure", resourceCulture); }
 		}
 
-		internal static string ResourceMessage18
+		internal static string ConnectHostUnreachableMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage18", resourceCulture); }
+			get { return ResourceManager.GetString("ConnectHostUnreachable", resourceCulture); }
 		}
 
-		internal static string ResourceMessage19
+		internal static string CredentialsRefusedMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage19", resourceCulture); }
+			get { return ResourceManager.GetString("CredentialsRefused", resourceCulture); }
 		}
 
-		internal static string ResourceMessage20
+		internal static string ConnectNetworkUnreachableMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage20", resourceCulture); }
+			get { return ResourceManager.GetString("ConnectNetworkUnreachable", resourceCulture); }
 		}
 
-		internal static string ResourceMessage21
+		internal static string NoAcceptableMethodsMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage21", resourceCulture); }
+			get { return ResourceManager.GetString("NoAcceptableMethods", resourceCulture); }
 		}
 
 		internal static string ResourceMessage22
@@ -456,14 +456,14 @@ namespace Velravex.Net.Proxy.Resources
 			get { return ResourceManager.GetString("ResourceMessage25", resourceCulture); }
 		}
 
-		internal static string ResourceMessage26
+		internal static string ConnectTtlExpiredMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage26", resourceCulture); }
+			get { return ResourceManager.GetString("ConnectTtlExpired", resourceCulture); }
 		}
 
-		internal static string ResourceMessage27
+		internal static string ConnectUnknownErrorMessage
 		{
-			get { return ResourceManager.GetString("ResourceMessage27", resourceCulture); }
+			get { return ResourceManager.GetString("ConnectUnknownError", resourceCulture); }
 		}
 
 		#endregion
