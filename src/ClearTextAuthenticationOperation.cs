@@ -42,24 +42,24 @@ internal class ClearTextAuthenticationOperation : AsyncOperationBase {
                     writer.Write((byte)passwordBytes.Length);
                     writer.Write(passwordBytes);
                 }
-                new TcpSendOperation(this.socket, stream.ToArray(), this.sendTimeout, null, new System.AsyncCallback(ClearTextAuthenticationOperation.OnCredentialsSent), (object)this).StartSend();
+                new TcpSendOperation(this.socket, stream.ToArray(), this.sendTimeout, null, new System.AsyncCallback(ClearTextAuthenticationOperation.OnCredentialsSent), this).StartSend();
             }
         } catch (System.Exception ex) {
-            this.Complete(this.CompletedSynchronously, (System.Exception)new Velravex.Net.Proxy.Exceptions.Socks5.Socks5Exception(ex));
+            this.Complete(this.CompletedSynchronously, new Velravex.Net.Proxy.Exceptions.Socks5.Socks5Exception(ex));
         }
     }
     private static void OnCredentialsSent(System.IAsyncResult iar) {
         ClearTextAuthenticationOperation operation = (ClearTextAuthenticationOperation)iar.AsyncState;
         try {
             TcpSendOperation.CompleteSendOperation(iar);
-            new SocketReceiver(operation.socket, 2, new System.Nullable<System.TimeSpan>(operation.receiveTimeout), (CacheOwner)null, new System.AsyncCallback(ClearTextAuthenticationOperation.OnReplyReceived), (object)operation).Drain();
+            new SocketReceiver(operation.socket, 2, new System.Nullable<System.TimeSpan>(operation.receiveTimeout), null, new System.AsyncCallback(ClearTextAuthenticationOperation.OnReplyReceived), operation).Drain();
         } catch (System.Exception ex) {
             // A disposed socket, or an IOException wrapping one, is reported as a send timeout.
             // Other failures become Socks5Exception.
             if (ex is System.ObjectDisposedException || (ex is System.IO.IOException && ex.InnerException is System.ObjectDisposedException)) {
-                operation.Complete(operation.CompletedSynchronously, (System.Exception)new Velravex.Net.Proxy.Exceptions.SendTimeoutException(ex));
+                operation.Complete(operation.CompletedSynchronously, new Velravex.Net.Proxy.Exceptions.SendTimeoutException(ex));
             } else {
-                operation.Complete(operation.CompletedSynchronously, (System.Exception)new Velravex.Net.Proxy.Exceptions.Socks5.Socks5Exception(ex));
+                operation.Complete(operation.CompletedSynchronously, new Velravex.Net.Proxy.Exceptions.Socks5.Socks5Exception(ex));
             }
         }
     }
@@ -77,11 +77,11 @@ internal class ClearTextAuthenticationOperation : AsyncOperationBase {
             // Disposal is reported as a receive timeout, connection errors as a handshake failure,
             // and everything else as Socks5Exception.
             if (ex is System.ObjectDisposedException || (ex is System.IO.IOException && ex.InnerException is System.ObjectDisposedException)) {
-                operation.Complete(operation.CompletedSynchronously, (System.Exception)new Velravex.Net.Proxy.Exceptions.ReceiveTimeoutException(ex));
+                operation.Complete(operation.CompletedSynchronously, new Velravex.Net.Proxy.Exceptions.ReceiveTimeoutException(ex));
             } else if (ex is ConnectionException) {
-                operation.Complete(operation.CompletedSynchronously, (System.Exception)new Velravex.Net.Proxy.Exceptions.HandshakeException(ex));
+                operation.Complete(operation.CompletedSynchronously, new Velravex.Net.Proxy.Exceptions.HandshakeException(ex));
             } else {
-                operation.Complete(operation.CompletedSynchronously, (System.Exception)new Velravex.Net.Proxy.Exceptions.Socks5.Socks5Exception(ex));
+                operation.Complete(operation.CompletedSynchronously, new Velravex.Net.Proxy.Exceptions.Socks5.Socks5Exception(ex));
             }
         }
     }

@@ -29,12 +29,12 @@ internal class GssapiAuthenticationOperation : AsyncOperationBase {
             System.Net.Sockets.NetworkStream stream = new System.Net.Sockets.NetworkStream(socket, System.IO.FileAccess.ReadWrite, false);
             // leaveInnerStreamOpen true means disposing the NegotiateStream leaves the
             // NetworkStream open too.
-            this.negotiateStream = new System.Net.Security.NegotiateStream((System.IO.Stream)stream, true);
-            negotiateStream.BeginAuthenticateAsClient(credential, spn, protectionLevel, impersonationLevel, new System.AsyncCallback(GssapiAuthenticationOperation.OnAuthenticated), (object)this);
+            this.negotiateStream = new System.Net.Security.NegotiateStream(stream, true);
+            negotiateStream.BeginAuthenticateAsClient(credential, spn, protectionLevel, impersonationLevel, new System.AsyncCallback(GssapiAuthenticationOperation.OnAuthenticated), this);
         } catch (System.Exception ex) {
             // A failure while starting the handshake always counts as synchronous completion. Only
             // the exception text is kept, not the exception object.
-            this.Complete(true, (System.Exception)new Velravex.Net.Proxy.Exceptions.Socks5.Socks5Exception(ex.ToString()));
+            this.Complete(true, new Velravex.Net.Proxy.Exceptions.Socks5.Socks5Exception(ex.ToString()));
         }
     }
     private static void OnAuthenticated(System.IAsyncResult iar) {
@@ -43,7 +43,7 @@ internal class GssapiAuthenticationOperation : AsyncOperationBase {
             operation.negotiateStream.EndAuthenticateAsClient(iar);
             operation.Complete(operation.CompletedSynchronously);
         } catch (System.Exception ex) {
-            operation.Complete(operation.CompletedSynchronously, (System.Exception)new Velravex.Net.Proxy.Exceptions.Socks5.Socks5Exception(ex.ToString()));
+            operation.Complete(operation.CompletedSynchronously, new Velravex.Net.Proxy.Exceptions.Socks5.Socks5Exception(ex.ToString()));
         }
     }
     internal static void EndAuthentication(System.IAsyncResult iar) {

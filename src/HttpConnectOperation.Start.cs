@@ -155,7 +155,7 @@ internal partial class HttpConnectOperation<T>
             terminators[ValueTables.GetIntAt(5)] = Encoding.ASCII.GetBytes(ResourceStringLoader.GetString(34831));
 
             // The read is bounded by the connect timeout, not the receive timeout.
-            new SocketReceiver(op._socket, default(int?), default(int?), new TimeSpan?(op._connectTimeout), new int?(ValueTables.GetIntAt(5)), (IEnumerable<byte[]>)terminators, op, new AsyncCallback(ParseResponse), op).Drain();
+            new SocketReceiver(op._socket, default(int?), default(int?), new TimeSpan?(op._connectTimeout), new int?(ValueTables.GetIntAt(5)), terminators, op, new AsyncCallback(ParseResponse), op).Drain();
         }
         catch (ObjectDisposedException objectDisposedException)
         {

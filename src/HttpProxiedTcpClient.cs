@@ -17,7 +17,7 @@ internal class HttpProxiedTcpClient : HttpProxiedSocket, IProxiedTcpClient, IPro
     public HttpProxiedTcpClient(System.Net.Sockets.TcpClient tcpClient)
         : base(tcpClient.Client)
     {
-        this.TcpClient = tcpClient;;
+        this.TcpClient = tcpClient;
     }
 
     #endregion

@@ -1,7 +1,7 @@
 class Module
 {
     /// <summary>
-    /// Returns its argument unchanged, so every call site here passes 0 and gets 0.
+    /// Returns its argument unchanged.
     /// </summary>
     public static int Identity(int val1)
     {

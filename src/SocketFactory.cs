@@ -7,7 +7,6 @@ internal sealed class SocketFactory : ISocketFactory
 {
 	public Socket CreateSocket(AddressFamily addressFamily, SocketType socketType, ProtocolType protocolType)
 	{
-		Socket socket = new Socket(addressFamily, socketType, protocolType);
-		return socket;
+		return new Socket(addressFamily, socketType, protocolType);
 	}
 }

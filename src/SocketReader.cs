@@ -44,7 +44,7 @@ internal class SocketReader : AsyncOperation<BufferedTextWriter> {
       }
       // The reader passes itself as the async state so the static callback can find the instance
       // again.
-      IAsyncResult result = socket.BeginReceive(receiveBuffer, ValueTables.GetIntAt(0), receiveBuffer.Length, (SocketFlags)ValueTables.GetIntAt(0), receiveCallback, (object)this);
+      IAsyncResult result = socket.BeginReceive(receiveBuffer, ValueTables.GetIntAt(0), receiveBuffer.Length, (SocketFlags)ValueTables.GetIntAt(0), receiveCallback, this);
       // A synchronous completion is handled here on the calling thread, which is why
       // OnReceiveCompleted ignores it.
       if (result.CompletedSynchronously)

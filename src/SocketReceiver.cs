@@ -18,10 +18,10 @@ internal partial class SocketReceiver : AsyncOperation<System.Collections.Generi
 	/// <summary>
 	/// Receives exactly length bytes: minimum and maximum are both set to length.
 	/// </summary>
-	public SocketReceiver(Socket socket, int length, TimeSpan? timeout, CacheOwner owner, System.AsyncCallback callback, object state) : this(socket, length as int?, length as int?, timeout, null as int?, null as System.Collections.Generic.IEnumerable<byte[]>, owner, callback, state)
+	public SocketReceiver(Socket socket, int length, TimeSpan? timeout, CacheOwner owner, System.AsyncCallback callback, object state) : this(socket, length, length, timeout, null, null, owner, callback, state)
 	{
 	}
-	public SocketReceiver(Socket socket, int? minimumLength, int? maximumLength, TimeSpan? timeout, CacheOwner owner, System.AsyncCallback callback, object state) : this(socket, minimumLength, maximumLength, timeout, null as int?, null as System.Collections.Generic.IEnumerable<byte[]>, owner, callback, state)
+	public SocketReceiver(Socket socket, int? minimumLength, int? maximumLength, TimeSpan? timeout, CacheOwner owner, System.AsyncCallback callback, object state) : this(socket, minimumLength, maximumLength, timeout, null, null, owner, callback, state)
 	{
 	}
 	/// <summary>

@@ -6,7 +6,7 @@ internal class Socks4BindRequest<TSocket> : Socks4Request<TSocket> where TSocket
     private readonly System.Net.IPEndPoint listeningEndPoint;
     protected override byte Command {
         get {
-            return (byte)2;
+            return 2;
         }
     }
     public Socks4BindRequest(TSocket connectedListeningSocket, System.Net.IPEndPoint listeningEndpoint, System.Net.Sockets.Socket socket, string username, System.Net.IPEndPoint serverIPEndPoint, System.TimeSpan connectTimeout, System.TimeSpan sendTimeout, System.TimeSpan receiveTimeout, System.AsyncCallback callback, object state) : base(connectedListeningSocket, socket, listeningEndpoint, username, serverIPEndPoint, connectTimeout, sendTimeout, receiveTimeout, callback, state) {
@@ -18,7 +18,7 @@ internal class Socks4BindRequest<TSocket> : Socks4Request<TSocket> where TSocket
     /// </summary>
     protected override void OnReply(byte status, byte[] fullResponse) {
         if (status == 90) {
-            System.Collections.Generic.List<byte> reply = new System.Collections.Generic.List<byte>((System.Collections.Generic.IEnumerable<byte>)fullResponse);
+            System.Collections.Generic.List<byte> reply = new System.Collections.Generic.List<byte>(fullResponse);
             System.Collections.Generic.List<byte> addressBytes = new System.Collections.Generic.List<byte>();
             addressBytes.AddRange(reply.GetRange(4, 4));
             System.Net.IPAddress address = new System.Net.IPAddress(addressBytes.ToArray());
@@ -27,7 +27,7 @@ internal class Socks4BindRequest<TSocket> : Socks4Request<TSocket> where TSocket
             System.Net.IPEndPoint boundEndPoint = new System.Net.IPEndPoint(address, port);
             // An all-zero address in the reply is replaced with the proxy's own address, since
             // the client cannot connect to 0.0.0.0; the port from the reply is kept.
-            if (object.Equals((object)boundEndPoint.Address, (object)System.Net.IPAddress.Any)) {
+            if (object.Equals(boundEndPoint.Address, System.Net.IPAddress.Any)) {
                 boundEndPoint = new System.Net.IPEndPoint(this.remoteEndPoint.Address, port);
             }
             TSocket listeningSocket = this.proxiedSocket;
@@ -45,7 +45,7 @@ internal class Socks4BindRequest<TSocket> : Socks4Request<TSocket> where TSocket
         case 93:
             throw new Velravex.Net.Proxy.Exceptions.Socks4.IdentdAuthenticationException(Velravex.Net.Proxy.Resources.Strings.IdentdAuthenticationMessage);
         default:
-            throw new Velravex.Net.Proxy.Exceptions.Socks4.Socks4Exception(string.Format(Velravex.Net.Proxy.Resources.Strings.UnknownReplyCodeMessage, (object)status, (object)this.remoteEndPoint));
+            throw new Velravex.Net.Proxy.Exceptions.Socks4.Socks4Exception(string.Format(Velravex.Net.Proxy.Resources.Strings.UnknownReplyCodeMessage, status, this.remoteEndPoint));
         }
     }
 }

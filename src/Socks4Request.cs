@@ -10,7 +10,7 @@ internal class Socks4Request<TSocket> : HostConnectOperation<TSocket>, IProxyReq
     /// </summary>
     protected virtual byte Command {
         get {
-            return (byte)1;
+            return 1;
         }
     }
     public Socks4Request(TSocket destinationSocket, System.Net.Sockets.Socket socket, System.Net.IPEndPoint destinationIPEndPoint, string username, System.Net.IPEndPoint serverIPEndPoint, System.TimeSpan connectTimeout, System.TimeSpan sendTimeout, System.TimeSpan receiveTimeout, System.AsyncCallback callback, object state) : base(destinationSocket, socket, username, serverIPEndPoint, connectTimeout, sendTimeout, receiveTimeout, callback, state) {
@@ -70,7 +70,7 @@ internal class Socks4Request<TSocket> : HostConnectOperation<TSocket>, IProxyReq
         case 93:
             throw new Velravex.Net.Proxy.Exceptions.Socks4.IdentdAuthenticationException(Velravex.Net.Proxy.Resources.Strings.IdentdAuthenticationMessage);
         default:
-            throw new Velravex.Net.Proxy.Exceptions.Socks4.Socks4Exception(string.Format(Velravex.Net.Proxy.Resources.Strings.UnknownReplyCodeMessage, (object)status, (object)destinationEndPoint));
+            throw new Velravex.Net.Proxy.Exceptions.Socks4.Socks4Exception(string.Format(Velravex.Net.Proxy.Resources.Strings.UnknownReplyCodeMessage, status, destinationEndPoint));
         }
     }
 }

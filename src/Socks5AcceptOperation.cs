@@ -29,9 +29,7 @@ internal class Socks5AcceptOperation<T> : TimedProxyOperation<T> where T : ISock
 
     protected override void OnReply(Byte socks5ResponseStatus, Byte[] responseBytes)
     {
-        Byte status = socks5ResponseStatus;
-
-        switch (status)
+        switch (socks5ResponseStatus)
         {
             case 0:
                 // succeeded

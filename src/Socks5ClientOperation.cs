@@ -88,8 +88,6 @@ internal abstract class Socks5ClientOperation<T> : TimedProxyOperation<T>
     /// </summary>
     protected void SendMethodSelection()
     {
-        AuthenticationMethod[] authMethods;
-
         try
         {
             using (MemoryStream ms = new MemoryStream())
@@ -103,10 +101,9 @@ internal abstract class Socks5ClientOperation<T> : TimedProxyOperation<T>
                     bw.Write((Byte)_authenticationMethods.Length);
 
                     // authentication methods
-                    authMethods = _authenticationMethods;
-                    for (Int32 i = 0; i < authMethods.Length; i++)
+                    for (Int32 i = 0; i < _authenticationMethods.Length; i++)
                     {
-                        AuthenticationMethod method = authMethods[i];
+                        AuthenticationMethod method = _authenticationMethods[i];
                         bw.Write(method.IanaMethodNumber);
                     }
                 }

@@ -62,8 +62,7 @@ internal class Socks5ConnectOperation<T> : Socks5ClientOperation<T>, IProxyReque
     /// </summary>
     protected override void OnReply(Byte socks5ResponseStatus, Byte[] responseBytes)
     {
-        Byte status = socks5ResponseStatus;
-        switch (status)
+        switch (socks5ResponseStatus)
         {
             // The remainder of the reply is read before the owner is marked connected, so the
             // stream starts at application data.

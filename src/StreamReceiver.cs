@@ -9,9 +9,9 @@ using System.IO;
 internal class StreamReceiver : SocketReceiver
 {
 	private readonly Stream stream;
-	public StreamReceiver(Socket socket, Stream stream, int? minimumLength, int? maximumLength, TimeSpan? timeout, CacheOwner owner, AsyncCallback callback, object state) : base(socket, minimumLength, maximumLength, timeout, null as int?, null as System.Collections.Generic.IEnumerable<byte[]>, owner, callback, state)
+	public StreamReceiver(Socket socket, Stream stream, int? minimumLength, int? maximumLength, TimeSpan? timeout, CacheOwner owner, AsyncCallback callback, object state) : base(socket, minimumLength, maximumLength, timeout, null, null, owner, callback, state)
 	{
-		while (stream == null)
+		if (stream == null)
 		{
 			throw new ArgumentNullException(ResourceStringLoader.GetString(33657));
 		}
@@ -24,7 +24,7 @@ internal class StreamReceiver : SocketReceiver
 		IAsyncResult asyncResult = stream.BeginRead(buffer, ValueTables.GetIntAt(0), count, ReadCallback, this);
 		// A synchronous completion is handled here because OnReadCompleted ignores it, so each
 		// read is processed exactly once.
-		while (asyncResult.CompletedSynchronously)
+		if (asyncResult.CompletedSynchronously)
 		{
 			this.ExecuteStep(asyncResult, new SocketReceiver.ResultHandler<IAsyncResult>(EndRead));
 			return;
@@ -41,7 +41,7 @@ internal class StreamReceiver : SocketReceiver
 	private static void OnReadCompleted(IAsyncResult asyncResult)
 	{
 		// Synchronous completions were already handled by StartReceive.
-		while (asyncResult.CompletedSynchronously)
+		if (asyncResult.CompletedSynchronously)
 		{
 			return;
 		}

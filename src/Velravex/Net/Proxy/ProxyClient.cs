@@ -71,7 +71,7 @@ namespace Velravex.Net.Proxy
             {
                 // Zero is allowed; only a negative span throws, so a value such as -1 second is
                 // rejected.
-                if (value.TotalSeconds < Module.Identity(0)) throw new ArgumentOutOfRangeException();
+                if (value.TotalSeconds < 0) throw new ArgumentOutOfRangeException();
                 _connectTimeout = value;
             }
         }
@@ -89,7 +89,7 @@ namespace Velravex.Net.Proxy
             set
             {
                 // Same range rule as ConnectTimeout: zero or more.
-                if (value.TotalSeconds < Module.Identity(0)) throw new ArgumentOutOfRangeException();
+                if (value.TotalSeconds < 0) throw new ArgumentOutOfRangeException();
                 _receiveTimeout = value;
             }
         }
@@ -106,7 +106,7 @@ namespace Velravex.Net.Proxy
             set
             {
                 // Same range rule as ConnectTimeout: zero or more.
-                if (value.TotalSeconds < Module.Identity(0)) throw new ArgumentOutOfRangeException();
+                if (value.TotalSeconds < 0) throw new ArgumentOutOfRangeException();
                 _sendTimeout = value;
             }
         }
@@ -652,9 +652,9 @@ namespace Velravex.Net.Proxy
             switch (model.AddressFamily)
             {
                 case AddressFamily.InterNetwork:
-                    return new IPEndPoint(IPAddress.Any, Module.Identity(0));
+                    return new IPEndPoint(IPAddress.Any, 0);
                 case AddressFamily.InterNetworkV6:
-                    return new IPEndPoint(IPAddress.IPv6Any, Module.Identity(0));
+                    return new IPEndPoint(IPAddress.IPv6Any, 0);
                 default:
                     // Any other address family, such as a Unix domain endpoint, is rejected.
                     throw new ArgumentOutOfRangeException();

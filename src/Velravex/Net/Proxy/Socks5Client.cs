@@ -170,7 +170,7 @@ namespace Velravex.Net.Proxy
         public Task<ISocks5ListeningSocket> BindAsync(CancellationToken cancellationToken)
         {
             // An empty IPv4EndPoint means no expected client endpoint is given.
-            return BindAsync((EndPoint)new IPv4EndPoint(), cancellationToken);
+            return BindAsync(new IPv4EndPoint(), cancellationToken);
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace Velravex.Net.Proxy
         public Task<ISocks5ListeningSocket> BindAsync(Socket socket, CancellationToken cancellationToken)
         {
             // Uses the caller's socket with no expected client endpoint.
-            return BindAsync(socket, (EndPoint)new IPv4EndPoint(), cancellationToken);
+            return BindAsync(socket, new IPv4EndPoint(), cancellationToken);
         }
 
         /// <summary>
@@ -678,7 +678,7 @@ namespace Velravex.Net.Proxy
             ICancellableOperation dummy;
             // An empty IPv4EndPoint stands for "no expected client", and is used by every overload
             // without an expectedClientEndPoint.
-            return BeginBind(socket, (EndPoint)new IPv4EndPoint(), out dummy, callback, state);
+            return BeginBind(socket, new IPv4EndPoint(), out dummy, callback, state);
         }
 
         /// <summary>
@@ -719,7 +719,7 @@ namespace Velravex.Net.Proxy
         /// this asynchronous listen and accept operation.</returns>
         public IAsyncResult BeginBind(Socket socket, out ICancellableOperation cancellableOperation, AsyncCallback callback, object state)
         {
-            return BeginBind(socket, (EndPoint)new IPv4EndPoint(), out cancellableOperation, callback, state);
+            return BeginBind(socket, new IPv4EndPoint(), out cancellableOperation, callback, state);
         }
 
         /// <summary>

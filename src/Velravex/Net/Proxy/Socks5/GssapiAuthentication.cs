@@ -63,7 +63,7 @@ namespace Velravex.Net.Proxy.Socks5 {
         }
         public override byte IanaMethodNumber {
             get {
-                return (byte)1;
+                return 1;
             }
         }
         public override System.IAsyncResult BeginAuthenticate(System.Net.Sockets.Socket socket, System.TimeSpan sendTimeout, System.TimeSpan receiveTimeout, System.AsyncCallback callback, object state) {
