@@ -33,9 +33,7 @@ internal class SocketReader : AsyncOperation<BufferedTextWriter> {
   /// </summary>
   public void StartReceive() {
     try {
-      BufferedTextWriter target = writer;
-      string line = ExtractLine();
-      target.Label = line;
+      writer.Label = ExtractLine();
       // A non-null Label means ExtractLine found a CRLF-terminated line, so the operation finishes
       // without another receive.
       if (writer.Label != null) {
@@ -76,8 +74,7 @@ internal class SocketReader : AsyncOperation<BufferedTextWriter> {
       // Zero bytes means the peer closed the connection; whatever text remains without a CRLF is
       // then either handed back as the label or left out, depending on flagHolder.
       if (read == 0) {
-        BufferedTextWriter target = writer;
-        target.IsEnabled = ValueTables.GetIntAt(5) != 0;
+        writer.IsEnabled = ValueTables.GetIntAt(5) != 0;
         if (flagHolder.Enabled)
           writer.Label = writer.TextBuilder.ToString();
         Complete(writer, completedSynchronously);
