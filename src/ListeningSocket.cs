@@ -20,11 +20,11 @@ internal class ListeningSocket : ISocks5ListeningSocket, IProxiedSocket, IListen
         Socket = socket;
     }
 
-    void IListeningEndPointSetter.SetListeningEndPoint(EndPoint remoteEndPoint, IPEndPoint serverIpEndPoint)
+    void IListeningEndPointSetter.SetListeningEndPoint(EndPoint listeningEndPoint, IPEndPoint serverIpEndPoint)
     {
         // The endpoint the proxy listens on for the peer, kept apart from the proxy server's own
         // address.
-        ListeningEndPoint = remoteEndPoint;
+        ListeningEndPoint = listeningEndPoint;
         ServerIPEndPoint = serverIpEndPoint;
     }
 }
