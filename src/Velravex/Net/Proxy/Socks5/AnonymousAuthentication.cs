@@ -6,7 +6,7 @@ namespace Velravex.Net.Proxy.Socks5 {
     public sealed class AnonymousAuthentication : AuthenticationMethod {
         public override byte IanaMethodNumber {
             get {
-                return (byte)0;
+                return 0;
             }
         }
         public override System.IAsyncResult BeginAuthenticate(System.Net.Sockets.Socket socket, System.TimeSpan sendTimeout, System.TimeSpan receiveTimeout, System.AsyncCallback callback, object state) {
